@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using System.Configuration;
 using System.Net;
 using Zalneza.Common.Utils;
+using Zalneza.Common.WebAppFramework;
 using System;
 using System.Xml.Linq;
 using System.Linq;

@@ -10,7 +10,6 @@ using System.ServiceModel.Web;
 using Utilities = Zalneza.Common.Utils.Utilities;
 using MessageQueueAdapter = Zalneza.Common.WebAppFramework.Mail.MessageQueueAdapter;
 using IQueueMessages = Zalneza.Common.WebAppFramework.Mail.IQueueMessages;
-using MimeTypes = Zalneza.Common.WebAppFramework.IO.MimeTypes;
 using System.Xml;
 
 namespace Zalneza.TextmaxxPro.Api {

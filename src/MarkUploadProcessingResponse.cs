@@ -9,12 +9,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 
 using Utilities = Zalneza.Common.Utils.Utilities;
-using MimeTypes = Zalneza.Common.WebAppFramework.IO.MimeTypes;
-using Zalneza.Common.Encryption;
 using Zalneza.Common.Database.MySQL;
-using Zalneza.Common.Database.Sybase;
-using Zalneza.Common.Database.Enums;
-using Zalneza.Common.Database.SQLServer;
 
 namespace Zalneza.TextmaxxPro.Api {
 	/// <summary>

@@ -15,10 +15,7 @@ namespace Zalneza.TextmaxxPro.Api
         /// accountId, type, lastFour and payCode null, and code must fill them before IsNotValid is
         /// called.
         /// </summary>
-        [XmlRoot("payRequest", Namespace = "https://api.textgateway.example/sms/")]
-        [DataContract(Name = "payRequest",
-            Namespace = "https://api.textgateway.example/sms/")]
-        public class PayRequest
+        public partial class PayRequest
         {
             [XmlElement(ElementName = "token")]
             [DataMember(Name = "token")]

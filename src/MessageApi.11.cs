@@ -11,7 +11,6 @@ using System.Runtime.Serialization;
 
 using UAParser;
 
-using Zalneza.Common.Data;
 using Zalneza.Common.Utils;
 
 namespace Zalneza.TextmaxxPro.Api

@@ -11,10 +11,6 @@ using System.ServiceModel.Web;
 using System.Xml.Serialization;
 using System.Text;
 using Zalneza.Common.Utils;
-using Zalneza.TextmaxxPro.Api.Authority;
-using Zalneza.TextmaxxPro.Api.Sms;
-using Zalneza.TextmaxxPro.Api.Sms.Filter;
-using Zalneza.TextmaxxPro.Api.Sms.Keyword;
 
 namespace Zalneza.TextmaxxPro.Api
 {

@@ -12,6 +12,7 @@ namespace Zalneza.TextmaxxPro.Api
     using System.Text;
     using System.Xml;
     using Zalneza.Common.Utils;
+    using Zalneza.Common.WebAppFramework;
 
     public partial class MessageApi : IMessageApi, IDisposable
     {

@@ -7,6 +7,7 @@ namespace Zalneza.TextmaxxPro.Api
     using System.Net;
     using System.Text;
     using Zalneza.Common.Utils;
+    using Zalneza.Common.WebAppFramework;
     using System.Xml;
     using System.Text.RegularExpressions;
 

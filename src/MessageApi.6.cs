@@ -11,11 +11,7 @@ using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
 
 using Zalneza;
-using Zalneza.Common.Client;
-using Zalneza.Common.Foundation;
-using Zalneza.Common.Security;
 using Zalneza.Common.Utils;
-using Zalneza.TextmaxxPro.Adaptor;
 
 namespace Zalneza.TextmaxxPro.Api
 {

@@ -1116,14 +1116,6 @@ namespace Zalneza.TextmaxxPro.Api
         {
             #region Properties
 
-            [XmlElement(ElementName = "token")]
-            [DataMember(Name = "token")]
-            public string token;
-
-            [XmlElement(ElementName = "amount")]
-            [DataMember(Name = "amount")]
-            public string amount;
-
             [XmlElement(ElementName = "note")]
             [DataMember(Name = "note")]
             public string note;
@@ -1136,22 +1128,7 @@ namespace Zalneza.TextmaxxPro.Api
             [DataMember(Name = "batch")]
             public string batch;
 
-            /// <summary>
-            /// These fields have no serialization attributes, so they are filled on the server and
-            /// never read from the request.
-            /// </summary>
-            public string accountId;
-            public string type;
-            public string lastFour;
-            public string payCode;
-
             #endregion  // Properties
-
-            #region Members
-
-            private string lastError;
-
-            #endregion  // Members
 
         }   //  PayRequest
 

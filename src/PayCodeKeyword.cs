@@ -90,11 +90,11 @@ namespace Zalneza.TextmaxxPro.Api
 
             // Dispatch message to requestor if available
             if (OnDispatch != null)
-                OnDispatch(cell, send);
+                OnDispatch(cell, send, null);
 
             // Record SMS in system
             if (OnRecord != null)
-                OnRecord(cell, send, "SYSTEM");
+                OnRecord(cell, send, "SYSTEM", null, false, false, false, false, false, false, null, false, false, false, false, false, false, null);
             return true;
         }
 

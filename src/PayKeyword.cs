@@ -124,11 +124,11 @@ namespace Zalneza.TextmaxxPro.Api
 
                         // Dispatch message to requestor if available
                         if (OnDispatch != null)
-                            OnDispatch(cell, send);
+                            OnDispatch(cell, send, null);
 
                         // Record SMS in system
                         if (OnRecord != null)
-                            OnRecord(cell, send, "SYSTEM", null, false, false, false, false, false, false, null, false, true);
+                            OnRecord(cell, send, "SYSTEM", null, false, false, false, false, false, false, null, false, true, false, false, false, false, null);
                     }
                 }
                 // Clearing send means the error branch below has nothing left over from the loop.
@@ -143,11 +143,11 @@ namespace Zalneza.TextmaxxPro.Api
 
             // Dispatch error message to requestor if available
             if (OnDispatch != null)
-                OnDispatch(cell, send);
+                OnDispatch(cell, send, null);
 
             // Record SMS in system
             if (OnRecord != null)
-                OnRecord(cell, send, "SYSTEM", null, false, false, false, false, false, false, null, false, true);
+                OnRecord(cell, send, "SYSTEM", null, false, false, false, false, false, false, null, false, true, false, false, false, false, null);
             return true;
         }
 
@@ -471,8 +471,7 @@ namespace Zalneza.TextmaxxPro.Api
             {
                 get
                 {
-                    // Turns the enum name into readable text, so AT_CREDIT_CARD becomes "credit
-                    // card".
+                    // Turns the enum name into lower-case text, so CreditCard becomes "creditcard".
                     return this.accountType.ToString().Replace("AT_", string.Empty).Replace("_", " ").ToLower();
                 }
             }
@@ -488,7 +487,7 @@ namespace Zalneza.TextmaxxPro.Api
 
             public bool IsCard()
             {
-                return accountType == AccountTypes.AT_CHECK_CARD || accountType == AccountTypes.AT_CREDIT_CARD;
+                return accountType == AccountTypes.DebitCard || accountType == AccountTypes.CreditCard;
             }
 
             public bool IsAch()

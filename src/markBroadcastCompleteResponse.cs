@@ -15,7 +15,6 @@ using System.Xml;
 using Utilities = Zalneza.Common.Utils.Utilities;
 using MessageQueueAdapter = Zalneza.Common.WebAppFramework.Mail.MessageQueueAdapter;
 using IQueueMessages = Zalneza.Common.WebAppFramework.Mail.IQueueMessages;
-using MimeTypes = Zalneza.Common.WebAppFramework.IO.MimeTypes;
 using System.Configuration;
 
 namespace Zalneza.TextmaxxPro.Api {

@@ -7,7 +7,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 
 using Utilities = Zalneza.Common.Utils.Utilities;
-using MimeTypes = Zalneza.Common.WebAppFramework.IO.MimeTypes;
 
 namespace Zalneza.TextmaxxPro.Api {
 	/// <summary>
