@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Builds the service, lays out the site in .run/site, starts MariaDB (schema and seed loaded
+# anew), the SMS provider stand-in, fastcgi-mono-server4 and nginx, all on 127.0.0.1.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+ROOT="$PWD"; RUN="$ROOT/.run"; SITE="$RUN/site"
+dotnet build MessageApi.csproj -nologo -v q
+bash scripts/db.sh stubs/seed.sql
+bash scripts/provider.sh
+rm -rf "$SITE"; mkdir -p "$SITE/bin" "$RUN/nginx"
+cp web/web.config web/sms.svc "$SITE/"; cp -r web/templates "$SITE/" 2>/dev/null || true
+cp bin/Debug/*.dll "$SITE/bin/"
+pkill -f "fastcgi-mono-server4.*$SITE" 2>/dev/null || true
+[ -f "$RUN/nginx/nginx.pid" ] && kill "$(cat "$RUN/nginx/nginx.pid")" 2>/dev/null || true
+(cd "$SITE" && MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$SITE"/ /socket=tcp:127.0.0.1:9000 \
+  /loglevels=Standard /logfile="$RUN/fastcgi.log" >"$RUN/fastcgi.out" 2>&1 &)
+sed "s|@RUN@|$RUN|g; s|@SITE@|$SITE|g" web/nginx.conf >"$RUN/nginx/nginx.conf"
+nohup nginx -c "$RUN/nginx/nginx.conf" >"$RUN/nginx/out.log" 2>&1 &
+sleep 2
+echo "Message API: http://127.0.0.1:8080/sms/"
