@@ -11,7 +11,7 @@ if ! mysqladmin --socket="$SOCK" -uroot ping >/dev/null 2>&1; then
     mysql_install_db --user=root --datadir="$RUN/mysql" >"$RUN/mysql-install.log" 2>&1
   fi
   mysqld --user=root --datadir="$RUN/mysql" --sql-mode=MSSQL --bind-address=127.0.0.1 --port=3307 \
-    --socket="$SOCK" --pid-file="$RUN/mysql.pid" --log-error="$RUN/mysql.log" >/dev/null 2>&1 &
+    --socket="$SOCK" --pid-file="$RUN/mysql.pid" --log-error="$RUN/mysql.log" >/dev/null 2>&1 9>&- &
   for _ in $(seq 60); do mysqladmin --socket="$SOCK" -uroot ping >/dev/null 2>&1 && break; sleep 1; done
 fi
 {

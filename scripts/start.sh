@@ -4,12 +4,16 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 ROOT="$PWD"; RUN="$ROOT/.run"; SITE="$RUN/site"
-dotnet build MessageApi.csproj -nologo -v q
+mkdir -p "$RUN"
+exec 9>"$RUN/test.lock"
+flock 9
+dotnet build MessageApi.csproj -nologo -v q 9>&-
 bash scripts/db.sh stubs/seed.sql
 bash scripts/provider.sh
 rm -rf "$SITE"; mkdir -p "$SITE/bin" "$RUN/nginx"
 cp web/web.config web/sms.svc "$SITE/"; cp -r web/templates "$SITE/" 2>/dev/null || true
 cp bin/Debug/*.dll "$SITE/bin/"
+exec 9>&-
 pkill -f "fastcgi-mono-server4.*$SITE" 2>/dev/null || true
 [ -f "$RUN/nginx/nginx.pid" ] && kill "$(cat "$RUN/nginx/nginx.pid")" 2>/dev/null || true
 (cd "$SITE" && MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$SITE"/ /socket=tcp:127.0.0.1:9000 \

@@ -8,4 +8,4 @@ exec 9>.run/test.lock
 flock 9
 bash scripts/db.sh
 bash scripts/provider.sh
-dotnet test tests/MessageApi.Tests "$@"
+dotnet test tests/MessageApi.Tests "$@" 9>&-

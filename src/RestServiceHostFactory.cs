@@ -48,6 +48,9 @@ namespace Zalneza.TextmaxxPro.Api
                 OutgoingWebResponseContext outgoing = WebOperationContext.Current.OutgoingResponse;
                 HttpResponseMessageProperty property = new HttpResponseMessageProperty { StatusCode = outgoing.StatusCode };
                 property.Headers.Add(outgoing.Headers);
+                if (!string.IsNullOrEmpty(outgoing.ContentType)) {
+                    property.Headers[HttpResponseHeader.ContentType] = outgoing.ContentType;
+                }
                 reply.Properties[HttpResponseMessageProperty.Name] = property;
             }
 
