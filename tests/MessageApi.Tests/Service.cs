@@ -27,6 +27,13 @@ namespace MessageApi.Tests
         public Service()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            // Mono's System.Web swaps the configuration system on first use (HttpUtility), after
+            // which the test runner's AppDomain reads no appSettings: the first one is kept.
+            System.Reflection.FieldInfo configSystem = typeof(System.Configuration.ConfigurationManager).GetField(
+                "configSystem", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            object original = configSystem.GetValue(null);
+            System.Web.HttpUtility.UrlEncode(string.Empty);
+            configSystem.SetValue(null, original);
             host = RestServiceHostFactory.CreateHost(typeof(Zalneza.TextmaxxPro.Api.MessageApi), new Uri(BaseAddress));
             host.Open();
         }
@@ -55,15 +62,15 @@ namespace MessageApi.Tests
         }
 
         /// <summary>
-        /// A new client with a provider key, a DID and a user; returns the Authorization value
-        /// for its client token and user token.
+        /// A new client with a provider key, a DID and a user, whose local time is noon unless
+        /// an offset is given.
         /// </summary>
-        public static Merchant NewMerchant(bool deactivated = false, int timeZoneOffset = 0)
+        public static Merchant NewMerchant(bool deactivated = false, int? timeZoneOffset = null)
         {
             Merchant m = new Merchant { Token = Unique("client"), UserToken = Unique("user"), DId = "555" + Unique("").Substring(0, 7).PadLeft(7, '7') };
             m.ClientId = Convert.ToUInt32(Scalar(
                 "INSERT INTO client (client_token, dba_name, phone, sms_api_key, deactivated, time_zone_offset) VALUES (@t, 'Test Merchant', '5550001111', 'test-provider-key', @d, @z); SELECT LAST_INSERT_ID();",
-                "@t", m.Token, "@d", deactivated, "@z", timeZoneOffset));
+                "@t", m.Token, "@d", deactivated, "@z", timeZoneOffset ?? 12 - DateTime.UtcNow.Hour));
             m.UserId = Convert.ToUInt32(Scalar(
                 "INSERT INTO client_user (client_id, token, first_name, last_name, login, email_address) VALUES (@c, @t, 'Terry', 'Tester', @l, 'terry@example.com'); SELECT LAST_INSERT_ID();",
                 "@c", m.ClientId, "@t", m.UserToken, "@l", Unique("u")));
@@ -78,12 +85,13 @@ namespace MessageApi.Tests
 
         public static Reply Call(string method, string path, string authorization, string body = null, string accept = null, IDictionary<string, string> headers = null)
         {
-            using (HttpClient client = new HttpClient())
+            using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
             using (HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), BaseAddress + path)) {
                 if (authorization != null) { request.Headers.TryAddWithoutValidation("Authorization", authorization); }
                 if (accept != null) { request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(accept)); }
                 if (headers != null) { foreach (var h in headers) { request.Headers.TryAddWithoutValidation(h.Key, h.Value); } }
-                if (body != null) { request.Content = new StringContent(body, Encoding.UTF8, "application/json"); }
+                // Mono's listener waits for a PUT or POST body that never comes, so one is always sent.
+                if (body != null || method == "PUT" || method == "POST") { request.Content = new StringContent(body ?? string.Empty, Encoding.UTF8, "application/json"); }
                 using (HttpResponseMessage response = client.SendAsync(request).Result) {
                     return new Reply {
                         Status = (int)response.StatusCode,

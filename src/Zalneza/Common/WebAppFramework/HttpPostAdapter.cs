@@ -67,7 +67,7 @@ namespace Zalneza.Common.WebAppFramework
         /// </summary>
         public string Post()
         {
-            string form = string.Join("&", parameters.Select(p => HttpUtility.UrlEncode(p.Key) + "=" + HttpUtility.UrlEncode(p.Value ?? string.Empty)));
+            string form = string.Join("&", parameters.Select(p => WebUtility.UrlEncode(p.Key) + "=" + WebUtility.UrlEncode(p.Value ?? string.Empty)));
             bool bodyless = method == "GET" || method == "DELETE";
             string target = bodyless && form.Length > 0 ? url + (url.Contains("?") ? "&" : "?") + form : url;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(target);

@@ -8,7 +8,8 @@ namespace Zalneza.Common.Database.MySQL
 {
     /// <summary>
     /// A MySQL (MariaDB) connection whose stored-procedure commands send NULL for each procedure
-    /// parameter the caller did not attach, as SQL Server procedures default them.
+    /// parameter the caller did not attach, as SQL Server procedures default them, and Boolean
+    /// parameters given as text as bits.
     /// </summary>
     public sealed class MySqlDbConnection : IDbConnection
     {
@@ -84,6 +85,13 @@ namespace Zalneza.Common.Database.MySQL
 
             private void AttachMissing()
             {
+                // As SQL Server does, a Boolean parameter given as text ("true", "1") goes as a bit.
+                foreach (MySqlParameter parameter in command.Parameters) {
+                    string text = parameter.Value as string;
+                    if (parameter.DbType == DbType.Boolean && text != null) {
+                        parameter.Value = text.Length == 0 ? (object)DBNull.Value : bool.Parse(Utils.Utilities.BooleanFilter(text));
+                    }
+                }
                 if (command.CommandType != CommandType.StoredProcedure) { return; }
                 HashSet<string> attached = new HashSet<string>(command.Parameters.Cast<MySqlParameter>()
                     .Select(p => p.ParameterName.TrimStart('@')), StringComparer.OrdinalIgnoreCase);
