@@ -728,6 +728,7 @@ namespace Zalneza.TextmaxxPro.Api
                 IQueueMessages queue = MessageQueueFactory.DefaultInstance().AcquireMessageQueue(null, dataView);
                 // Next, add the message to the queue
                 queue.Initialize(subject, message);
+                queue.AddRecipient(email);
                 // Next enqueue...
                 queue.Enqueue();
                 // Finally - clean-up

@@ -1169,7 +1169,7 @@ namespace Zalneza.TextmaxxPro.Api
             if (!account && !marketed && !pendingAccountVerify && !pendingMarketVerify)
             {
                 // Add any INIT 
-                ISmsKeyword initKeyword = new InitKeyword(dataView, cell, clientName, string.Empty);
+                ISmsKeyword initKeyword = new InitKeyword(dataView, cell, clientName, string.Join(",", (AcquireEmployees() ?? new Dictionary<string, uint>()).Keys));
                 initKeyword.OnPostEntry += PostEntry;
                 initKeyword.OnDispatch += Dispatch;
                 initKeyword.OnRecord += Record;
