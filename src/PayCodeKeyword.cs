@@ -83,6 +83,10 @@ namespace Zalneza.TextmaxxPro.Api
             if (!matched) return false;
             bool cancel = false;
 
+            // A known, unexpired code is marked taken before the reply is sent.
+            if (error == null)
+                MarkPaymentTaken(!cancel);
+
             // Determine our response
             string send = error ?? (cancel
                 ? OnMessageLookup("pay-success-scheduled")
