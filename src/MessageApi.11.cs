@@ -218,8 +218,7 @@ namespace Zalneza.TextmaxxPro.Api
                 if (!string.IsNullOrEmpty(expiryDate)) { existingUser.expiryDate = expiryDate; }
                 if (!string.IsNullOrEmpty(doesNotExpire)) { existingUser.doesNotExpire = doesNotExpire; }
                 if (!string.IsNullOrEmpty(deactivated)) { existingUser.deactivated = deactivated; }
-                if (string.IsNullOrEmpty(initialValue)) { return; }
-                if (!initialValue.Equals(cell)) { existingUser.cell = cell; }
+                if (cell != null) { existingUser.cell = cell; }
             }
             private void Reset()
             {
