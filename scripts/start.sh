@@ -16,9 +16,9 @@ cp bin/Debug/*.dll "$SITE/bin/"
 exec 9>&-
 pkill -f "fastcgi-mono-server4.*$SITE" 2>/dev/null || true
 [ -f "$RUN/nginx/nginx.pid" ] && kill "$(cat "$RUN/nginx/nginx.pid")" 2>/dev/null || true
-(cd "$SITE" && MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$SITE"/ /socket=tcp:127.0.0.1:9000 \
-  /loglevels=Standard /logfile="$RUN/fastcgi.log" >"$RUN/fastcgi.out" 2>&1 &)
+(cd "$SITE" && MONO_IOMAP=all exec nohup fastcgi-mono-server4 /applications=/:"$SITE"/ /socket=tcp:127.0.0.1:9000 \
+  /loglevels=Standard /logfile="$RUN/fastcgi.log") >"$RUN/fastcgi.out" 2>&1 &
 sed "s|@RUN@|$RUN|g; s|@SITE@|$SITE|g" web/nginx.conf >"$RUN/nginx/nginx.conf"
 nohup nginx -c "$RUN/nginx/nginx.conf" >"$RUN/nginx/out.log" 2>&1 &
-sleep 2
+for _ in $(seq 30); do curl -s -o /dev/null http://127.0.0.1:8080/sms/variables && break; sleep 1; done
 echo "Message API: http://127.0.0.1:8080/sms/"
