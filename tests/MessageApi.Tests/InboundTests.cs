@@ -16,28 +16,6 @@ namespace MessageApi.Tests
     [Collection("service")]
     public class InboundTests
     {
-        private static readonly Random random = new Random();
-
-        /// <summary>A ten digit cell no other test uses; the provider stand-in answers it as wireless.</summary>
-        private static string NewCell()
-        {
-            lock (random) { return "5553" + random.Next(1000000).ToString("D6"); }
-        }
-
-        private static string[] LogLines()
-        {
-            return File.Exists(Service.ProviderLog) ? File.ReadAllLines(Service.ProviderLog) : new string[0];
-        }
-
-        private readonly int logStart = LogLines().Length;
-
-        /// <summary>The texts the provider stand-in accepted for a cell in this test.</summary>
-        private List<string> Texts(string cell)
-        {
-            string to = string.Format("\"to\": \"1{0}\"", cell);
-            return LogLines().Skip(logStart).Where(l => l.Contains(to)).ToList();
-        }
-
         private static Reply Receive(Merchant m, string cell, string message)
         {
             return Service.Call("POST", "received/" + cell, m.Auth, string.Format("{{\"message\":\"{0}\",\"did\":\"{1}\"}}", message, m.DId));
@@ -64,12 +42,12 @@ namespace MessageApi.Tests
         public void VerifyReplyOptsTheCellInWithTheKeywordsWelcome()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddCell(m, cell, ", verify_with, pending_account_verify", ", 'yes|y', 1");
             long keywordId = Convert.ToInt64(Service.Scalar("INSERT INTO client_keyword (client_id, keyword, welcome_message) VALUES (@c, 'CLUB', 'Welcome to the club!'); SELECT LAST_INSERT_ID();", "@c", m.ClientId));
             Service.Scalar("INSERT INTO client_keyword_utilization (keyword_id, cell) VALUES (@k, @n)", "@k", keywordId, "@n", "1" + cell);
             Assert.Equal(200, Receive(m, cell, "Yes please").Status);
-            Assert.Contains("Welcome to the club!", Assert.Single(Texts(cell)));
+            Assert.Contains("Welcome to the club!", Assert.Single(Service.Texts(cell)));
             Assert.Equal(1L, Convert.ToInt64(CellValue(m, cell, "is_account = 1 AND pending_account_verify = 0 AND accepted_account IS NOT NULL")));
             Assert.Equal(1L, Convert.ToInt64(Service.Scalar("SELECT welcomed FROM client_keyword_utilization WHERE keyword_id = @k", "@k", keywordId)));
             Assert.Equal(1L, Count(m, cell, "inbound = 1 AND keyword = 1 AND subscribe = 1 AND message = 'Yes please'"));
@@ -79,10 +57,10 @@ namespace MessageApi.Tests
         public void StopEndsTheCellsConsent()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddCell(m, cell, ", is_account, accepted_account", ", 1, NOW()");
             Assert.Equal(200, Receive(m, cell, "Stop").Status);
-            Assert.Contains("Test Merchant: you are unsubscribed", Assert.Single(Texts(cell)));
+            Assert.Contains("Test Merchant: you are unsubscribed", Assert.Single(Service.Texts(cell)));
             Assert.Equal(1L, Convert.ToInt64(CellValue(m, cell, "is_account = 0 AND stopped_account IS NOT NULL")));
             Assert.Equal(1L, Count(m, cell, "inbound = 1 AND stop = 1"));
         }
@@ -91,10 +69,10 @@ namespace MessageApi.Tests
         public void SubscribeRestoresAStoppedCell()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddCell(m, cell, ", accepted_account, stopped_account", ", NOW() - INTERVAL 2 DAY, NOW() - INTERVAL 1 DAY");
             Assert.Equal(200, Receive(m, cell, "subscribe").Status);
-            Assert.Contains("is now subscribed to account texts from Test Merchant", Assert.Single(Texts(cell)));
+            Assert.Contains("is now subscribed to account texts from Test Merchant", Assert.Single(Service.Texts(cell)));
             Assert.Equal(1L, Convert.ToInt64(CellValue(m, cell, "is_account = 1 AND stopped_account IS NULL")));
             Assert.Equal(1L, Count(m, cell, "inbound = 1 AND subscribe = 1"));
         }
@@ -103,10 +81,10 @@ namespace MessageApi.Tests
         public void HelpTextsTheHelpMessage()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddCell(m, cell, ", is_account, accepted_account", ", 1, NOW()");
             Assert.Equal(200, Receive(m, cell, "help").Status);
-            Assert.Contains("Test Merchant: for help call (555) 000-1111.", Assert.Single(Texts(cell)));
+            Assert.Contains("Test Merchant: for help call (555) 000-1111.", Assert.Single(Service.Texts(cell)));
             Assert.Equal(1L, Count(m, cell, "inbound = 1 AND help = 1"));
             Assert.Equal(1L, Count(m, cell, "inbound = 0 AND sender = 'SYSTEM' AND message LIKE 'Test Merchant: for help call%'"));
         }
@@ -115,9 +93,9 @@ namespace MessageApi.Tests
         public void UnknownCellIsAddedAndAnsweredAsASalesLead()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             Assert.Equal(200, Receive(m, cell, "Do you sell widgets?").Status);
-            Assert.Contains("Test Merchant: thank you for your text.", Assert.Single(Texts(cell)));
+            Assert.Contains("Test Merchant: thank you for your text.", Assert.Single(Service.Texts(cell)));
             Assert.Equal(0L, Convert.ToInt64(CellValue(m, cell, "is_account + is_marketed")));
             Assert.Equal(1L, Count(m, cell, "inbound = 1 AND message = 'Do you sell widgets?'"));
             Assert.Equal(1L, Count(m, cell, "inbound = 0 AND verification = 1 AND message LIKE 'Test Merchant: thank you%'"));
@@ -128,13 +106,13 @@ namespace MessageApi.Tests
         public void ClientKeywordOptsInRepliesCountsAndTellsItsUsers()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             long keywordId = Convert.ToInt64(Service.Scalar(
                 "INSERT INTO client_keyword (client_id, did, keyword, account, reply) VALUES (@c, @d, 'Join', 1, 'Thanks for joining [@clientname]'); SELECT LAST_INSERT_ID();",
                 "@c", m.ClientId, "@d", m.DId));
             Service.Scalar("INSERT INTO client_keyword_notify (keyword_id, user_id) VALUES (@k, @u)", "@k", keywordId, "@u", m.UserId);
             Assert.Equal(200, Receive(m, cell, " join ").Status);
-            Assert.Contains("Thanks for joining Test Merchant", Assert.Single(Texts(cell)));
+            Assert.Contains("Thanks for joining Test Merchant", Assert.Single(Service.Texts(cell)));
             Assert.Equal(1L, Convert.ToInt64(CellValue(m, cell, "is_account")));
             Assert.Equal(1L, Convert.ToInt64(Service.Scalar("SELECT utilized FROM client_keyword_utilization WHERE keyword_id = @k AND cell = @n", "@k", keywordId, "@n", "1" + cell)));
             Assert.Equal("terry@example.com", Service.Scalar("SELECT recipients FROM mail_queue WHERE subject = 'ATTN: Join just received' AND body LIKE @b", "@b", "%" + cell.Substring(6) + "%"));
@@ -144,12 +122,12 @@ namespace MessageApi.Tests
         public void CardAndRoutingNumbersAreMaskedAndTheSenderTold()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddCell(m, cell, ", is_account, accepted_account", ", 1, NOW()");
             Assert.Equal(200, Receive(m, cell, "card 4111111111111111 routing 011000015").Status);
             Assert.Equal(1L, Count(m, cell, "inbound = 1 AND message = 'card ************1111 routing *********'"));
             Assert.Equal(0L, Count(m, cell, "message LIKE '%4111111111111111%' OR message LIKE '%011000015%'"));
-            List<string> told = Texts(cell);
+            List<string> told = Service.Texts(cell);
             Assert.Equal(2, told.Count);
             Assert.Contains("A card number was detected in the message.", told[0]);
             Assert.Contains("A bank routing number was detected in the message.", told[1]);
@@ -180,7 +158,7 @@ namespace MessageApi.Tests
         public async Task DIdNotificationsAreMailedAndPostedToTheirWebService()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             int port = FreePort();
             AddNotification(m, "DNT_EMAIL", "alerts@example.com", null, "text/plain", "Text from [@cell]", "[@cellformatted] wrote: [@message]");
             AddNotification(m, "DNT_WEB_SERVICE", string.Format("http://127.0.0.1:{0}/hook/[@cell]", port), "POST", "application/json",
@@ -207,7 +185,7 @@ namespace MessageApi.Tests
         public void InboundTextIsQueuedForEachOpenDeviceOfTheClientsUsers()
         {
             Merchant m = Service.NewMerchant();
-            string cell = NewCell();
+            string cell = Service.NewCell();
             long deviceId = Convert.ToInt64(Service.Scalar("INSERT INTO user_device (user_id, token, provider) VALUES (@u, @t, 'apns'); SELECT LAST_INSERT_ID();",
                 "@u", m.UserId, "@t", Service.Unique("device")));
             Service.Scalar("INSERT INTO user_device (user_id, token, provider, closed) VALUES (@u, @t, 'apns', NOW())", "@u", m.UserId, "@t", Service.Unique("device"));
@@ -223,14 +201,14 @@ namespace MessageApi.Tests
             Merchant m = Service.NewMerchant();
             // A landline (the provider stand-in's 1555099 numbers) is not a confirmed cell.
             Assert.Equal(400, Receive(m, "5550991234", "hello").Status);
-            string cell = NewCell();
+            string cell = Service.NewCell();
             Assert.Equal(400, Service.Call("POST", "received/" + cell, m.Auth, "{\"message\":").Status);
             Reply noMessage = Service.Call("POST", "received/" + cell, m.Auth, "{\"did\":\"" + m.DId + "\"}");
             Assert.Equal(400, noMessage.Status);
             Assert.Contains("No message contents found.", noMessage.Body);
             Assert.Equal(403, Service.Call("POST", "received/" + cell, m.Auth, "{\"message\":\"hello\",\"did\":\"5550000001\"}").Status);
             Assert.Null(CellValue(m, cell, "client_cell_id"));
-            Assert.Empty(Texts(cell));
+            Assert.Empty(Service.Texts(cell));
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -14,28 +13,6 @@ namespace MessageApi.Tests
         {
             return Service.NewMerchant(timeZoneOffset: localHour - DateTime.UtcNow.Hour);
         }
-
-        private static readonly Random random = new Random();
-
-        /// <summary>A ten digit cell no other test uses; the provider stand-in answers it as wireless.</summary>
-        private static string NewCell()
-        {
-            lock (random) { return "5552" + random.Next(1000000).ToString("D6"); }
-        }
-
-        private static string[] LogLines()
-        {
-            return File.Exists(Service.ProviderLog) ? File.ReadAllLines(Service.ProviderLog) : new string[0];
-        }
-
-        /// <summary>The messages the provider stand-in accepted for a cell (its 11-digit form) in this test.</summary>
-        private List<string> Texts(string cell)
-        {
-            string to = string.Format("\"to\": \"1{0}\"", cell);
-            return LogLines().Skip(logStart).Where(l => l.Contains(to)).ToList();
-        }
-
-        private readonly int logStart = LogLines().Length;
 
         /// <summary>Asserts the status, showing the reply when it differs.</summary>
         private static void Expect(int status, Reply reply)
@@ -53,10 +30,10 @@ namespace MessageApi.Tests
         public void VerifyTextsTheOptInPrompt()
         {
             Merchant m = MerchantAt(12);
-            string cell = NewCell();
+            string cell = Service.NewCell();
             Reply r = Service.Call("POST", "verify/" + cell, m.UserAuth, "{\"label\":\"Pat\",\"account\":\"true\",\"marketing\":\"true\",\"tags\":[\"vip\"]}");
             Expect(200, r);
-            string text = Assert.Single(Texts(cell));
+            string text = Assert.Single(Service.Texts(cell));
             Assert.Contains("Test Merchant: reply YES to receive account and promotional texts.", text);
             Assert.Contains("\"from\": \"1" + m.DId + "\"", text);
             Assert.Equal(1L, Convert.ToInt64(Service.Scalar("SELECT pending_account_verify AND pending_market_verify FROM client_cell WHERE client_id = @c AND cell = @n", "@c", m.ClientId, "@n", "1" + cell)));
@@ -68,28 +45,28 @@ namespace MessageApi.Tests
         public void VerifyConsentRules()
         {
             Merchant m = MerchantAt(12);
-            string cell = NewCell();
+            string cell = Service.NewCell();
             string consented = "{\"label\":\"Pat\",\"account\":\"true\",\"language\":\"es\",\"consent\":\"true\"}";
             // Prior consent needs the merchant's feature flag.
             Expect(400, Service.Call("POST", "verify/" + cell, m.UserAuth, consented));
-            Assert.Empty(Texts(cell));
+            Assert.Empty(Service.Texts(cell));
             // Employees must be users of the merchant.
             Expect(400, Service.Call("POST", "verify/" + cell, m.UserAuth, "{\"label\":\"Pat\",\"account\":\"true\",\"employees\":[\"nobody@example.com\"]}"));
             Service.Scalar("UPDATE client SET enable_upload_opt_in_consent = 1 WHERE client_id = @c", "@c", m.ClientId);
             // With consent held, the welcome (in the cell's language) replaces the prompt.
             Expect(200, Service.Call("POST", "verify/" + cell, m.UserAuth, consented));
-            Assert.Contains("ahora recibe mensajes de cuenta de Test Merchant", Assert.Single(Texts(cell)));
+            Assert.Contains("ahora recibe mensajes de cuenta de Test Merchant", Assert.Single(Service.Texts(cell)));
             // An already verified cell is answered 202 and texted nothing.
             Reply again = Service.Call("POST", "verify/" + cell, m.UserAuth, "{\"label\":\"Pat\",\"account\":\"true\"}");
             Expect(202, again);
-            Assert.Single(Texts(cell));
+            Assert.Single(Service.Texts(cell));
         }
 
         [Fact]
         public void VerifiedReportsTheOptInState()
         {
             Merchant m = MerchantAt(12);
-            string cell = NewCell();
+            string cell = Service.NewCell();
             Expect(200, Service.Call("POST", "verify/" + cell, m.UserAuth, "{\"label\":\"Pat\",\"account\":\"true\"}"));
             Reply pending = Service.Call("GET", "verified/" + cell, m.Auth, accept: "application/json");
             Expect(200, pending);
@@ -105,12 +82,12 @@ namespace MessageApi.Tests
         public void SendDeliversInPartsAndRecords()
         {
             Merchant m = MerchantAt(12);
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddConsentedCell(m, cell);
             string text = string.Join(" ", Enumerable.Repeat("Your order is ready for pickup.", 8));
             Reply r = Service.Call("POST", "send/" + cell, m.UserAuth, "{\"message\":\"" + text + "\"}");
             Expect(200, r);
-            List<string> parts = Texts(cell);
+            List<string> parts = Service.Texts(cell);
             Assert.Equal(2, parts.Count);
             Assert.All(parts, p => Assert.Contains("Your order is ready", p));
             Assert.Equal(2L, Convert.ToInt64(Service.Scalar("SELECT COUNT(*) FROM client_cell_dispatch WHERE client_id = @c AND cell = @n AND inbound = 0 AND sender = 'Terry Tester'", "@c", m.ClientId, "@n", "1" + cell)));
@@ -120,20 +97,20 @@ namespace MessageApi.Tests
         public void StopMarksTheCellStoppedAndRefusesLaterSends()
         {
             Merchant m = MerchantAt(12);
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddConsentedCell(m, cell);
             Expect(200, Service.Call("PUT", "stop/" + cell, m.UserAuth, "{}"));
             Assert.NotNull(Service.Scalar("SELECT stopped_account FROM client_cell WHERE client_id = @c AND cell = @n AND is_account = 0", "@c", m.ClientId, "@n", "1" + cell));
             Reply refused = Service.Call("POST", "send/" + cell, m.UserAuth, "{\"message\":\"Hello\"}");
             Expect(403, refused);
-            Assert.Empty(Texts(cell));
+            Assert.Empty(Service.Texts(cell));
         }
 
         [Fact]
         public void ErrorPaths()
         {
             Merchant m = MerchantAt(12);
-            string cell = NewCell();
+            string cell = Service.NewCell();
             AddConsentedCell(m, cell);
             string verify = "{\"label\":\"Pat\",\"account\":\"true\"}";
             // Invalid cells: too few digits, and a number the provider answers as a landline.
@@ -145,14 +122,14 @@ namespace MessageApi.Tests
             Expect(400, Service.Call("POST", "send/" + cell, m.UserAuth, "{\"message\":\"\"}"));
             // Outside the sending hours (8AM to 9PM local).
             Merchant night = MerchantAt(2);
-            string nightCell = NewCell();
+            string nightCell = Service.NewCell();
             AddConsentedCell(night, nightCell);
-            Reply blocked = Service.Call("POST", "verify/" + NewCell(), night.UserAuth, verify);
+            Reply blocked = Service.Call("POST", "verify/" + Service.NewCell(), night.UserAuth, verify);
             Expect(403, blocked);
             Assert.Contains("restricted to the hours", blocked.Body);
             Expect(403, Service.Call("POST", "send/" + nightCell, night.UserAuth, "{\"message\":\"Hello\"}"));
-            Assert.Empty(Texts(cell));
-            Assert.Empty(Texts(nightCell));
+            Assert.Empty(Service.Texts(cell));
+            Assert.Empty(Service.Texts(nightCell));
         }
     }
 }

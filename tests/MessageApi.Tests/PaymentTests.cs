@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -36,7 +35,7 @@ namespace MessageApi.Tests
         {
             m = Service.NewMerchant();
             Service.Scalar("UPDATE client SET demonstrative = 1 WHERE client_id = @c", "@c", m.ClientId);
-            cell = "555" + Service.Unique("").Substring(0, 7).PadLeft(7, '3');
+            cell = Service.NewCell();
             Service.Scalar("INSERT IGNORE INTO cell_confirmation (cell, carrier) VALUES (@n, 'Stand-in')", "@n", "1" + cell);
             return Convert.ToUInt64(Service.Scalar(
                 "INSERT INTO client_cell (client_id, cell, language, is_account, accepted_account, variables) VALUES (@c, @n, 'en', 1, NOW(), @v); SELECT LAST_INSERT_ID();",
@@ -57,13 +56,6 @@ namespace MessageApi.Tests
                 "@i", cellId, "@a", accountId, "@k", code, "@e", expiresInMinutes));
         }
 
-        /// <summary>The messages the provider stand-in was given for the cell, oldest first.</summary>
-        private static string[] Texts(string cell)
-        {
-            if (!File.Exists(Service.ProviderLog)) { return new string[0]; }
-            return File.ReadAllLines(Service.ProviderLog).Where(l => l.Contains("\"1" + cell + "\"")).ToArray();
-        }
-
         private static Reply Received(Merchant m, string cell, string text)
         {
             return Service.Call("POST", "received/" + cell, m.Auth, "{\"message\":\"" + text + "\",\"did\":\"" + m.DId + "\"}");
@@ -82,7 +74,7 @@ namespace MessageApi.Tests
                 "@a", accountId, "@u", m.UserId);
             Assert.NotNull(id);
             Assert.Contains("\"id\":\"" + id + "\"", reply.Body);
-            Assert.Contains(Texts(cell), t => t.Contains("a payment of 12.50 from your checking account ending 6789 is requested. Reply PMT6789 to pay."));
+            Assert.Contains(Service.Texts(cell), t => t.Contains("a payment of 12.50 from your checking account ending 6789 is requested. Reply PMT6789 to pay."));
         }
 
         [Fact]
@@ -115,7 +107,7 @@ namespace MessageApi.Tests
 
             Assert.Equal(200, Received(m, cell, "pay").Status);
 
-            string[] texts = Texts(cell);
+            var texts = Service.Texts(cell);
             Assert.Contains(texts, t => t.Contains("a payment of 12.50 from your First Test Bank checking ending 6789 is requested. Reply PMT6789 to pay."));
             Assert.Contains(texts, t => t.Contains("a payment of 12.50 from your MasterCard debitcard ending 0004 is requested. Reply PMT0004 to pay."));
             Assert.Equal("2/1", Service.Scalar(
@@ -130,7 +122,7 @@ namespace MessageApi.Tests
 
             Assert.Equal(200, Received(m, cell, "pmt6789").Status);
 
-            Assert.Contains(Texts(cell), t => t.Contains("Thank you, your payment was processed."));
+            Assert.Contains(Service.Texts(cell), t => t.Contains("Thank you, your payment was processed."));
             Assert.Equal(1L, Convert.ToInt64(Service.Scalar("SELECT COUNT(*) FROM client_cell_payment WHERE payment_id = @p AND taken IS NOT NULL AND processed = 1", "@p", paymentId)));
         }
 
@@ -156,7 +148,7 @@ namespace MessageApi.Tests
                 Assert.Contains(c.Error, reply.Body);
             }
             Assert.Equal(0L, Convert.ToInt64(Service.Scalar("SELECT COUNT(*) FROM client_cell_payment WHERE client_cell_id = @i", "@i", cellId)));
-            Assert.Empty(Texts(cell));
+            Assert.Empty(Service.Texts(cell));
         }
 
         [Fact]
@@ -173,7 +165,7 @@ namespace MessageApi.Tests
             Assert.Equal(200, Received(m, cell, "PMT0000").Status);
             Assert.Equal(200, Received(m, cell, "PMT1111").Status);
 
-            string[] texts = Texts(cell);
+            var texts = Service.Texts(cell);
             Assert.Contains(texts, t => t.Contains("Pay code PMT6789 has expired. No payment was made."));
             Assert.Contains(texts, t => t.Contains("Pay code PMT0000 was not found. No payment was made."));
             Assert.Contains(texts, t => t.Contains("Pay code PMT1111 was not found. No payment was made."));

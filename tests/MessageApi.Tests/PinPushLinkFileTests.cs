@@ -29,12 +29,12 @@ namespace MessageApi.Tests
         public void PinIsTextedThenVerified()
         {
             Merchant m = Service.NewMerchant();
-            string cell = "1555123" + Service.Unique("").Substring(0, 4).PadLeft(4, '4');
-            Reply added = Service.Call("POST", "otpn/" + cell, m.Auth);
+            string cell = Service.NewCell();
+            Reply added = Service.Call("POST", "otpn/1" + cell, m.Auth);
             Assert.True(added.Status == 200, added.ToString());
             string id = Value(added.Body, "id"), pin = Value(added.Body, "pin");
             Assert.Matches("^[0-9]{6}$", pin);
-            string texted = File.ReadAllLines(Service.ProviderLog).Last(line => line.Contains("\"to\": \"" + cell + "\""));
+            string texted = Service.Texts(cell).Last();
             Assert.Contains(pin, texted);
 
             Reply verified = Service.Call("GET", "otpn/" + id + "/" + pin, m.Auth);

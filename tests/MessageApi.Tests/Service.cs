@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.ServiceModel.Web;
@@ -23,6 +24,8 @@ namespace MessageApi.Tests
             System.Configuration.ConfigurationManager.ConnectionStrings["dataView"].ConnectionString;
         private readonly WebServiceHost host;
         private static int serial;
+        private static int cellSerial = new Random().Next(900000);
+        private static int providerLogStart;
 
         public Service()
         {
@@ -36,6 +39,7 @@ namespace MessageApi.Tests
             configSystem.SetValue(null, original);
             host = RestServiceHostFactory.CreateHost(typeof(Zalneza.TextmaxxPro.Api.MessageApi), new Uri(BaseAddress));
             host.Open();
+            providerLogStart = ProviderLines().Length;
         }
 
         public void Dispose()
@@ -47,6 +51,24 @@ namespace MessageApi.Tests
         public static string Unique(string prefix)
         {
             return string.Format("{0}{1}{2}", prefix, DateTime.UtcNow.Ticks % 100000000, System.Threading.Interlocked.Increment(ref serial));
+        }
+
+        /// <summary>A ten digit cell no other test of this run uses; the provider stand-in answers it as wireless.</summary>
+        public static string NewCell()
+        {
+            return "5552" + (System.Threading.Interlocked.Increment(ref cellSerial) % 1000000).ToString("D6");
+        }
+
+        private static string[] ProviderLines()
+        {
+            return File.Exists(ProviderLog) ? File.ReadAllLines(ProviderLog) : new string[0];
+        }
+
+        /// <summary>The texts the provider stand-in accepted for a cell during this run.</summary>
+        public static List<string> Texts(string cell)
+        {
+            string to = string.Format("\"to\": \"1{0}\"", cell);
+            return ProviderLines().Skip(providerLogStart).Where(l => l.Contains(to)).ToList();
         }
 
         public static object Scalar(string sql, params object[] nameValues)
