@@ -54,13 +54,13 @@ CREATE PROCEDURE PROC_Modify_User(IN UserId INT UNSIGNED, IN ClientId INT UNSIGN
   IN Cell VARCHAR(15), IN EmailAddress VARCHAR(67), IN ExpiryDate VARCHAR(40), IN DoesNotExpire VARCHAR(8),
   IN Deactivated VARCHAR(8))
 BEGIN
-  UPDATE client_user
+  UPDATE client_user u
   SET client_id = ClientId, vendor_id = NULLIF(VendorId, 0), first_name = FirstName, last_name = LastName,
-      login = Login, gatekey = COALESCE(Gatekey, gatekey),
+      login = Login, gatekey = COALESCE(Gatekey, u.gatekey),
       gatekey_was_reset = CASE WHEN Gatekey IS NULL THEN gatekey_was_reset ELSE 0 END,
       cell = Cell, email_address = EmailAddress, expiry_date = FUNC_User_Date(ExpiryDate),
       does_not_expire = COALESCE(FUNC_User_Flag(DoesNotExpire), does_not_expire),
-      deactivated = COALESCE(FUNC_User_Flag(Deactivated), deactivated)
+      deactivated = COALESCE(FUNC_User_Flag(Deactivated), u.deactivated)
   WHERE user_id = UserId;
 END //
 

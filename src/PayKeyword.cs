@@ -471,8 +471,8 @@ namespace Zalneza.TextmaxxPro.Api
             {
                 get
                 {
-                    // Turns the enum name into lower-case text, so CreditCard becomes "creditcard".
-                    return this.accountType.ToString().Replace("AT_", string.Empty).Replace("_", " ").ToLower();
+                    // Turns the enum name into readable text, so CreditCard becomes "credit card".
+                    return System.Text.RegularExpressions.Regex.Replace(this.accountType.ToString(), "(?<=[a-z])(?=[A-Z])", " ").ToLower();
                 }
             }
             public ulong accountId;

@@ -109,7 +109,7 @@ namespace MessageApi.Tests
 
             var texts = Service.Texts(cell);
             Assert.Contains(texts, t => t.Contains("a payment of 12.50 from your First Test Bank checking ending 6789 is requested. Reply PMT6789 to pay."));
-            Assert.Contains(texts, t => t.Contains("a payment of 12.50 from your MasterCard debitcard ending 0004 is requested. Reply PMT0004 to pay."));
+            Assert.Contains(texts, t => t.Contains("a payment of 12.50 from your MasterCard debit card ending 0004 is requested. Reply PMT0004 to pay."));
             Assert.Equal("2/1", Service.Scalar(
                 "SELECT CONCAT(COUNT(*), '/', COUNT(DISTINCT batch)) FROM client_cell_payment WHERE client_cell_id = @i AND user_id = 0 AND amount = 12.50 AND code IN ('PMT6789', 'PMT0004') AND taken IS NULL", "@i", cellId));
         }

@@ -72,6 +72,10 @@ namespace MessageApi.Tests
             Assert.Contains("\"deactivated\":\"true\"", read.Body);
             Assert.Equal(Utilities.GenerateHash("secret2", m.ClientId), Service.Scalar("SELECT gatekey FROM client_user WHERE user_id = @u", "@u", id));
 
+            // A modify without a password keeps the stored one.
+            Assert.Equal(200, Service.Call("PUT", "user/" + id, m.UserAuth, "{\"first_name\":\"Anna\"}").Status);
+            Assert.Equal(Utilities.GenerateHash("secret2", m.ClientId), Service.Scalar("SELECT gatekey FROM client_user WHERE user_id = @u", "@u", id));
+
             Assert.Equal(200, Service.Call("DELETE", "user/" + id, m.UserAuth).Status);
             Assert.Equal(404, Service.Call("GET", "user/" + id, m.UserAuth).Status);
             Assert.Equal(404, Service.Call("DELETE", "user/" + id, m.UserAuth).Status);
