@@ -20,5 +20,6 @@ pkill -f "fastcgi-mono-server4.*$SITE" 2>/dev/null || true
   /loglevels=Standard /logfile="$RUN/fastcgi.log") >"$RUN/fastcgi.out" 2>&1 &
 sed "s|@RUN@|$RUN|g; s|@SITE@|$SITE|g" web/nginx.conf >"$RUN/nginx/nginx.conf"
 nohup nginx -c "$RUN/nginx/nginx.conf" >"$RUN/nginx/out.log" 2>&1 &
-for _ in $(seq 30); do curl -s -o /dev/null http://127.0.0.1:8080/sms/variables && break; sleep 1; done
+# nginx answers 502 until fastcgi-mono-server4 has loaded the service.
+for _ in $(seq 60); do case "$(curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:8080/sms/variables)" in 000|5??) sleep 1 ;; *) break ;; esac; done
 echo "Message API: http://127.0.0.1:8080/sms/"

@@ -47,6 +47,20 @@ namespace MessageApi.Tests
         }
 
         [Fact]
+        public void RequestsWithoutContentTypeReachTheOperations()
+        {
+            Merchant m = Service.NewMerchant();
+            string cell = Service.NewCell();
+            Reply added = Service.Call("POST", "otpn/1" + cell, m.Auth);
+            Assert.Equal(200, added.Status);
+            Assert.Matches("^[0-9]{6}$", Value(added.Body, "pin"));
+            Reply refused = Service.Call("POST", "received/" + cell, m.Auth, "{\"message\":\"hello\",\"did\":\"" + m.DId + "\"}", contentType: null);
+            Assert.Equal(400, refused.Status);
+            Assert.Contains("Ensure the Content-Type header is present.", refused.Body);
+            Assert.Equal(200, Service.Call("GET", "variables", m.Auth).Status);
+        }
+
+        [Fact]
         public void QueuedPushIsHandedOutThenMarkedDelivered()
         {
             Merchant m = Service.NewMerchant();

@@ -105,15 +105,17 @@ namespace MessageApi.Tests
             return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
         }
 
-        public static Reply Call(string method, string path, string authorization, string body = null, string accept = null, IDictionary<string, string> headers = null)
+        public static Reply Call(string method, string path, string authorization, string body = null, string accept = null, IDictionary<string, string> headers = null, string contentType = "application/json")
         {
             using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
             using (HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), BaseAddress + path)) {
                 if (authorization != null) { request.Headers.TryAddWithoutValidation("Authorization", authorization); }
                 if (accept != null) { request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(accept)); }
                 if (headers != null) { foreach (var h in headers) { request.Headers.TryAddWithoutValidation(h.Key, h.Value); } }
-                // Mono's listener waits for a PUT or POST body that never comes, so one is always sent.
-                if (body != null || method == "PUT" || method == "POST") { request.Content = new StringContent(body ?? string.Empty, Encoding.UTF8, "application/json"); }
+                if (body != null) {
+                    request.Content = new StringContent(body, Encoding.UTF8);
+                    request.Content.Headers.ContentType = contentType == null ? null : new MediaTypeHeaderValue(contentType) { CharSet = "utf-8" };
+                }
                 using (HttpResponseMessage response = client.SendAsync(request).Result) {
                     return new Reply {
                         Status = (int)response.StatusCode,
