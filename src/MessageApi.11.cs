@@ -94,23 +94,23 @@ namespace Zalneza.TextmaxxPro.Api
                 }
                 if (!string.IsNullOrEmpty(firstName))
                 {
-                    if (firstName.Length > 19) { lastError = string.Format("First name is too long. Expecting no more than {0} characters.", 19); }
-                    if (!firstName.Equals(Utilities.NameFilter(firstName))) { lastError = "First name contains one or more invalid characters."; }
+                    if (firstName.Length > 19) { lastError = string.Format("First name is too long. Expecting no more than {0} characters.", 19); return true; }
+                    if (!firstName.Equals(Utilities.NameFilter(firstName))) { lastError = "First name contains one or more invalid characters."; return true; }
                 }
                 if (!string.IsNullOrEmpty(lastName))
                 {
-                    if (lastName.Length > USER_LAST_NAME_MAX_LENGTH) { lastError = string.Format("Last name is too long. Expecting no more than {0} characters.", USER_LAST_NAME_MAX_LENGTH); }
-                    if (!lastName.Equals(Utilities.NameFilter(lastName))) { lastError = "Last name contains one or more invalid characters."; }
+                    if (lastName.Length > USER_LAST_NAME_MAX_LENGTH) { lastError = string.Format("Last name is too long. Expecting no more than {0} characters.", USER_LAST_NAME_MAX_LENGTH); return true; }
+                    if (!lastName.Equals(Utilities.NameFilter(lastName))) { lastError = "Last name contains one or more invalid characters."; return true; }
                 }
                 if (!string.IsNullOrEmpty(login))
                 {
-                    if (login.Length > USER_LOGIN_MAX_LENGTH) { lastError = string.Format("Login is too long. Expecting no more than {0} characters.", USER_LOGIN_MAX_LENGTH); }
-                    if (!login.Equals(Utilities.TextIdentityFilter(login))) { lastError = "Login contains one or more invalid characters."; }
+                    if (login.Length > USER_LOGIN_MAX_LENGTH) { lastError = string.Format("Login is too long. Expecting no more than {0} characters.", USER_LOGIN_MAX_LENGTH); return true; }
+                    if (!login.Equals(Utilities.TextIdentityFilter(login))) { lastError = "Login contains one or more invalid characters."; return true; }
                 }
                 if (!string.IsNullOrEmpty(emailAddress))
                 {
-                    if (emailAddress.Length > EMAIL_ADDRESS_MAX_LENGTH) { lastError = string.Format("Email address is too long. Expecting no more than {0} characters.", EMAIL_ADDRESS_MAX_LENGTH); }
-                    if (!emailAddress.Equals(Utilities.EmailFilter(emailAddress))) { lastError = "Email address contains one or more invalid characters."; }
+                    if (emailAddress.Length > EMAIL_ADDRESS_MAX_LENGTH) { lastError = string.Format("Email address is too long. Expecting no more than {0} characters.", EMAIL_ADDRESS_MAX_LENGTH); return true; }
+                    if (!emailAddress.Equals(Utilities.EmailFilter(emailAddress))) { lastError = "Email address contains one or more invalid characters."; return true; }
                 }
 
                 if (IsCellInvalid()) { return true; }
@@ -293,18 +293,18 @@ namespace Zalneza.TextmaxxPro.Api
             public bool IsNotValid(IDbConnection dataView)
             {
                 if (string.IsNullOrEmpty(firstName)) { lastError = "First name is a required parameter."; return true; }
-                if (firstName.Length > 19) { lastError = string.Format("First name is too long. Expecting no more than {0} characters.", 19); }
-                if (!firstName.Equals(Utilities.NameFilter(firstName))) { lastError = "First name contains one or more invalid characters."; }
+                if (firstName.Length > 19) { lastError = string.Format("First name is too long. Expecting no more than {0} characters.", 19); return true; }
+                if (!firstName.Equals(Utilities.NameFilter(firstName))) { lastError = "First name contains one or more invalid characters."; return true; }
                 if (string.IsNullOrEmpty(lastName)) { lastError = "Last name is a required parameter."; return true; }
-                if (lastName.Length > USER_LAST_NAME_MAX_LENGTH) { lastError = string.Format("Last name is too long. Expecting no more than {0} characters.", USER_LAST_NAME_MAX_LENGTH); }
-                if (!lastName.Equals(Utilities.NameFilter(lastName))) { lastError = "Last name contains one or more invalid characters."; }
+                if (lastName.Length > USER_LAST_NAME_MAX_LENGTH) { lastError = string.Format("Last name is too long. Expecting no more than {0} characters.", USER_LAST_NAME_MAX_LENGTH); return true; }
+                if (!lastName.Equals(Utilities.NameFilter(lastName))) { lastError = "Last name contains one or more invalid characters."; return true; }
                 if (string.IsNullOrEmpty(login)) { lastError = "Login is a required parameter."; return true; }
-                if (login.Length > USER_LOGIN_MAX_LENGTH) { lastError = string.Format("Login is too long. Expecting no more than {0} characters.", USER_LOGIN_MAX_LENGTH); }
-                if (!login.Equals(Utilities.TextIdentityFilter(login))) { lastError = "Login contains one or more invalid characters."; }
-                if (string.IsNullOrEmpty(gateKey)) { lastError = "Password is a required parameter."; }
+                if (login.Length > USER_LOGIN_MAX_LENGTH) { lastError = string.Format("Login is too long. Expecting no more than {0} characters.", USER_LOGIN_MAX_LENGTH); return true; }
+                if (!login.Equals(Utilities.TextIdentityFilter(login))) { lastError = "Login contains one or more invalid characters."; return true; }
+                if (string.IsNullOrEmpty(gateKey)) { lastError = "Password is a required parameter."; return true; }
                 if (string.IsNullOrEmpty(emailAddress)) { lastError = "Email address is a required parameter."; return true; }
-                if (emailAddress.Length > EMAIL_ADDRESS_MAX_LENGTH) { lastError = string.Format("Email address is too long. Expecting no more than {0} characters.", EMAIL_ADDRESS_MAX_LENGTH); }
-                if (!Zalneza.Common.WebAppFramework.Validate.ValidatorFactory.DefaultInstance().AcquireValidator("expression").IsValid("VRE_EMAIL", emailAddress)) { lastError = "Email address contains one or more invalid characters or could not be validated."; }
+                if (emailAddress.Length > EMAIL_ADDRESS_MAX_LENGTH) { lastError = string.Format("Email address is too long. Expecting no more than {0} characters.", EMAIL_ADDRESS_MAX_LENGTH); return true; }
+                if (!Zalneza.Common.WebAppFramework.Validate.ValidatorFactory.DefaultInstance().AcquireValidator("expression").IsValid("VRE_EMAIL", emailAddress)) { lastError = "Email address contains one or more invalid characters or could not be validated."; return true; }
 
                 if (IsCellInvalid()) { return true; }
 

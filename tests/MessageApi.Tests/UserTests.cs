@@ -56,6 +56,20 @@ namespace MessageApi.Tests
                 "application/json");
             Assert.Equal(200, added.Status);
             string id = Regex.Match(added.Body, "\"id\":\"(\\d+)\"").Groups[1].Value;
+
+            // An add that breaks a rule is refused with its own message and stores no user.
+            var refused = new Dictionary<string, string> {
+                { "\"first_name\":\"Ann<b>x\",\"password\":\"pw\",\"email_address\":\"ann@example.com\"", "First name contains one or more invalid characters." },
+                { "\"first_name\":\"Ann\",\"email_address\":\"ann@example.com\"", "Password is a required parameter." },
+                { "\"first_name\":\"Ann\",\"password\":\"pw\",\"email_address\":\"not an email\"", "Email address contains one or more invalid characters or could not be validated." } };
+            foreach (var bad in refused)
+            {
+                string badLogin = Service.Unique("bad");
+                Reply no = Service.Call("POST", "user", m.UserAuth, "{" + bad.Key + ",\"last_name\":\"Alpha\",\"login\":\"" + badLogin + "\"}");
+                Assert.Equal(400, no.Status);
+                Assert.Contains(bad.Value, no.Body);
+                Assert.Equal(0L, Convert.ToInt64(Service.Scalar("SELECT COUNT(*) FROM client_user WHERE login = @l", "@l", badLogin)));
+            }
             Assert.Equal(Utilities.GenerateHash("secret1", m.ClientId), Service.Scalar("SELECT gatekey FROM client_user WHERE user_id = @u", "@u", id));
 
             Reply read = Service.Call("GET", "user/" + id, m.UserAuth, accept: "application/json");
@@ -75,6 +89,12 @@ namespace MessageApi.Tests
             // A modify without a password keeps the stored one.
             Assert.Equal(200, Service.Call("PUT", "user/" + id, m.UserAuth, "{\"first_name\":\"Anna\"}").Status);
             Assert.Equal(Utilities.GenerateHash("secret2", m.ClientId), Service.Scalar("SELECT gatekey FROM client_user WHERE user_id = @u", "@u", id));
+
+            // A modify that breaks a rule is refused and stores nothing.
+            Reply tooLong = Service.Call("PUT", "user/" + id, m.UserAuth, "{\"last_name\":\"" + new string('L', 50) + "\"}");
+            Assert.Equal(400, tooLong.Status);
+            Assert.Contains("Last name is too long", tooLong.Body);
+            Assert.Equal("Cole", Service.Scalar("SELECT last_name FROM client_user WHERE user_id = @u", "@u", id));
 
             Assert.Equal(200, Service.Call("DELETE", "user/" + id, m.UserAuth).Status);
             Assert.Equal(404, Service.Call("GET", "user/" + id, m.UserAuth).Status);
