@@ -127,7 +127,7 @@ namespace Zalneza.TextmaxxPro.Api
                 var failResp = new CellModifyResponse {error = statusError};
                 Dispose();
 
-                return AssembleResponse(typeof (VerificationResponse), failResp);
+                return AssembleResponse(typeof (CellModifyResponse), failResp);
             }
 
             // Record logs the confirmation that was sent. The account and marketed flags are
@@ -912,9 +912,8 @@ namespace Zalneza.TextmaxxPro.Api
                 sr = new StreamReader(contents);
                 requestBody = sr.ReadToEnd();
 
-                // The copy is re-encoded as ASCII, so any character outside ASCII reaches the
-                // parser as '?'.
-                contents = new MemoryStream(Encoding.ASCII.GetBytes(requestBody));
+                // The copy is re-encoded as UTF-8, the encoding the parsers read.
+                contents = new MemoryStream(Encoding.UTF8.GetBytes(requestBody));
             }
             catch (Exception e)
             {

@@ -241,7 +241,7 @@ namespace Zalneza.TextmaxxPro.Api
                     {
                         DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>));
 
-                        using (MemoryStream ms = new MemoryStream(Encoding.ASCII.GetBytes(variablesJson)))
+                        using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(variablesJson)))
                         {
                             try
                             {

@@ -18,11 +18,15 @@ namespace Zalneza.TextmaxxPro.Api
         /// <summary>
         /// Replaces the contact's tags: the existing tags are cleared first and then each tag is
         /// upserted. A null tag list therefore leaves the contact with no tags. When there is no
-        /// contact id, nothing is written and the method returns true.
+        /// contact id, nothing is written and the method returns true; when clearing fails, nothing
+        /// is upserted and it returns false.
         /// </summary>
         private bool WriteCellTags(String[] tags)
         {
-            this.ClearCellTags();
+            if (!this.ClearCellTags())
+            {
+                return false;
+            }
             if (this.clientCellId <= 0ul)
             {
                 return true;
@@ -63,11 +67,11 @@ namespace Zalneza.TextmaxxPro.Api
             return ok;
         }
 
-        private void ClearCellTags()
+        private bool ClearCellTags()
         {
             if (this.clientCellId <= 0ul)
             {
-                return;
+                return true;
             }
             IDbCommand cmd = this.dataView.CreateCommand();
             cmd.CommandType = CommandType.StoredProcedure;
@@ -81,11 +85,13 @@ namespace Zalneza.TextmaxxPro.Api
             catch (Exception ex)
             {
                 this.PostEntry("SYSTEM:ERROR", string.Format("Problem clearing cell tags: {0}", ex.Message));
+                return false;
             }
             finally
             {
                 if (cmd != null) { cmd.Dispose(); cmd = null; }
             }
+            return true;
         }
 
         /// <summary>
@@ -117,11 +123,15 @@ namespace Zalneza.TextmaxxPro.Api
                 return;
             }
             // Stored variables are loaded before merging, so names already saved count as
-            // existing.
+            // existing. When loading fails, nothing is merged.
             if (this.clientVariables == null)
             {
                 this.clientVariables = new Dictionary<string, string>();
                 this.AcquireClientVariables();
+                if (this.clientVariables == null)
+                {
+                    return;
+                }
             }
             bool save = false;
             foreach (Variable variable in variables)
@@ -425,7 +435,7 @@ namespace Zalneza.TextmaxxPro.Api
             }
             // An explicit DID takes precedence over the account's current one.
             string fromDid = string.IsNullOrEmpty(did) ? this.currentDId : did;
-            if (fromDid.Length == DEFAULT_CELL_PHONE_DIGITS)
+            if (fromDid != null && fromDid.Length == DEFAULT_CELL_PHONE_DIGITS)
             {
                 fromDid = string.Format("1{0}", fromDid);
             }
@@ -607,8 +617,9 @@ namespace Zalneza.TextmaxxPro.Api
 
         /// <summary>
         /// Splits a text into parts of at most MESSAGE_MAX_LENGTH characters, cutting at the last
-        /// space inside each window so words are not broken. A text that already fits comes back as
-        /// a single part, and an empty or null text gives an empty list.
+        /// space inside each window so words are not broken, unless one fills the whole window. A
+        /// text that already fits comes back as a single part, and an empty or null text gives an
+        /// empty list.
         /// </summary>
         private List<String> BreakApartMessage(string messageBody)
         {
@@ -624,9 +635,11 @@ namespace Zalneza.TextmaxxPro.Api
             }
             int lastSegment = 0;
             // The first cut is taken before the loop. The space where it cuts stays at the start
-            // of the next window, which is why every part is trimmed before it is stored.
+            // of the next window, which is why every part is trimmed before it is stored. A window
+            // with no space after its first character is cut at its full length, inside the word.
             string workingSegment = messageBody.Substring(lastSegment, MessageApi.MESSAGE_MAX_LENGTH);
-            string part = workingSegment.Substring(0, workingSegment.LastIndexOf(' '));
+            int cut = workingSegment.LastIndexOf(' ');
+            string part = workingSegment.Substring(0, cut > 0 ? cut : workingSegment.Length);
             lastSegment += part.Length;
             parts.Add(part.Trim());
             // lastSegment always points at the first character not yet placed in a part. The loop
@@ -639,7 +652,8 @@ namespace Zalneza.TextmaxxPro.Api
                     break;
                 }
                 workingSegment = messageBody.Substring(lastSegment, MessageApi.MESSAGE_MAX_LENGTH);
-                part = workingSegment.Substring(0, workingSegment.LastIndexOf(' '));
+                cut = workingSegment.LastIndexOf(' ');
+                part = workingSegment.Substring(0, cut > 0 ? cut : workingSegment.Length);
                 lastSegment += part.Length;
                 parts.Add(part.Trim());
             }

@@ -128,9 +128,8 @@ namespace Zalneza.TextmaxxPro.Api {
             Match m = Regex.Match(inquiry, @"^\d+");
             if(m.Success && m.Value.Length >= 4) {
                 cell = m.Value;
-                // Replace removes every occurrence of the digit run, not just the leading one.
-                // "1234 x1234" leaves Label "x".
-                inquiry = inquiry.Replace(cell, string.Empty).Trim();
+                // Only the leading digit run is removed, so "1234 x1234" leaves Label "x1234".
+                inquiry = inquiry.Substring(cell.Length).Trim();
             }
             
             IDbCommand dataCmd = dataView.CreateCommand();
@@ -608,10 +607,10 @@ namespace Zalneza.TextmaxxPro.Api {
             dataCmd.CommandText = "PROC_Record_Client_Cell_Dispatch";
 
             List<string> message_parts = BreakApartMessage(MessageDecorator(message.Trim()));
-            // If did is null and AcquireDId found nothing, sanitized_did is null and the Length
-            // check throws.
+            // If did is null and AcquireDId found nothing, sanitized_did is null and the message is
+            // recorded without a DId.
             string sanitized_did = did ?? currentDId;
-            if(sanitized_did.Length == DEFAULT_CELL_PHONE_DIGITS) {
+            if(sanitized_did != null && sanitized_did.Length == DEFAULT_CELL_PHONE_DIGITS) {
                 sanitized_did = string.Format("1{0}", sanitized_did);
             }
 

@@ -522,9 +522,12 @@ namespace Zalneza.TextmaxxPro.Api
 			}
 			bool succeeded = !IsCellUnknown(cell);
 			if (!succeeded) {
+				// The unknown-cell status is cleared, so a failed initialization reports its own.
+				ResetResponse();
 				succeeded = InitClientCell(cell, cell, null, null, null, null, null, DEFAULT_EXPECTED_RESPONSE, false, false, false, null);
 			}
 			if (!succeeded) {
+				response.error = statusError;
 				Dispose();
 				return AssembleResponse(typeof(ReceivedResponse), response);
 			}
@@ -644,7 +647,7 @@ namespace Zalneza.TextmaxxPro.Api
 			}
 			// Paging forward from a known id always asks for MAX_RECENTS (20), whatever count was
 			// sent.
-			if (idValue > 0 && occurred.Equals(OCCUR_FORWARD_KEYWORD)) {
+			if (idValue > 0 && occurred.ToLower().Equals(OCCUR_FORWARD_KEYWORD)) {
 				countValue = MAX_RECENTS;
 			}
 

@@ -20,7 +20,7 @@ namespace Zalneza.TextmaxxPro.Api
     public RestModule()
       : base()
     {
-      services  = new Dictionary<string, short>();
+      services  = new Dictionary<string, short>(StringComparer.OrdinalIgnoreCase);
 
       services.Add("~/sms/", 0);
       services.Add("~/customer/", 0);

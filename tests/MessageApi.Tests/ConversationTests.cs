@@ -196,6 +196,13 @@ namespace MessageApi.Tests
                 "@m", m.ClientId));
             Assert.Contains("amountdue", (string)Service.Scalar("SELECT variables FROM client_cell WHERE client_id = @m", "@m", m.ClientId));
             Assert.Equal("9.99", Service.Scalar("SELECT example FROM client_variable WHERE client_id = @m AND name = 'amountdue'", "@m", m.ClientId));
+
+            // A new cell number whose confirmation can't be sent (no DID) answers with the reason.
+            Merchant bare = Service.NewMerchant();
+            Service.Scalar("DELETE FROM client_did WHERE client_id = @c", "@c", bare.ClientId);
+            Reply unsent = Service.Call("PUT", "cell/" + NewCell(bare, "Pat"), bare.UserAuth, "{\"cell\":\"" + Service.NewCell() + "\"}");
+            Assert.Equal(500, unsent.Status);
+            Assert.Contains("FromSMS is missing or invalid.", unsent.Body);
         }
 
         [Fact]
@@ -218,11 +225,12 @@ namespace MessageApi.Tests
         {
             Merchant m = Service.NewMerchant();
             string cell = NewCell(m, "Pat");
-            Service.Scalar("UPDATE client_cell SET variables = '[{\"Key\":\"amountdue\",\"Value\":\"12.50\"}]' WHERE client_id = @m", "@m", m.ClientId);
+            Service.Scalar("UPDATE client_cell SET variables = '[{\"Key\":\"amountdue\",\"Value\":\"12.50\"},{\"Key\":\"firstname\",\"Value\":\"José\"}]' WHERE client_id = @m", "@m", m.ClientId);
 
             Reply r = Service.Call("GET", "variables/" + cell, m.UserAuth, accept: Json);
             Assert.Equal(200, r.Status);
             Assert.Contains("{\"name\":\"amountdue\",\"value\":\"12.50\"}", r.Body);
+            Assert.Contains("{\"name\":\"firstname\",\"value\":\"José\"}", r.Body);
         }
 
         [Fact]

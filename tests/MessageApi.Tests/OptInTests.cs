@@ -91,6 +91,17 @@ namespace MessageApi.Tests
             Assert.Equal(2, parts.Count);
             Assert.All(parts, p => Assert.Contains("Your order is ready", p));
             Assert.Equal(2L, Convert.ToInt64(Service.Scalar("SELECT COUNT(*) FROM client_cell_dispatch WHERE client_id = @c AND cell = @n AND inbound = 0 AND sender = 'Terry Tester'", "@c", m.ClientId, "@n", "1" + cell)));
+            // A word longer than a part is cut inside it, also when the part before ends at a space.
+            string word = new string('x', 170);
+            Expect(200, Service.Call("POST", "send/" + cell, m.UserAuth, "{\"message\":\"" + word + "\"}"));
+            Expect(200, Service.Call("POST", "send/" + cell, m.UserAuth, "{\"message\":\"" + new string('a', 150) + " " + word + "\"}"));
+            Assert.Equal(7, Service.Texts(cell).Count);
+            // A comment is recorded without a DID when the merchant has none.
+            Merchant bare = MerchantAt(12);
+            Service.Scalar("DELETE FROM client_did WHERE client_id = @c", "@c", bare.ClientId);
+            AddConsentedCell(bare, cell);
+            Expect(200, Service.Call("POST", "send/" + cell, bare.UserAuth, "{\"message\":\"Left a voicemail\",\"comment\":\"true\"}"));
+            Assert.Equal(1L, Convert.ToInt64(Service.Scalar("SELECT COUNT(*) FROM client_cell_dispatch WHERE client_id = @c AND did IS NULL AND comment = 1", "@c", bare.ClientId)));
         }
 
         [Fact]
