@@ -91,11 +91,10 @@ namespace Zalneza.TextmaxxPro.Api
             }
             catch (Exception exception)
             {
-                // A read error keeps recipients gathered so far and still returns true below, so
-                // callers must check error.
                 error = "Unable to acquire broadcast recipients.";
                 ApplyResponse(HttpStatusCode.InternalServerError, error);
                 PostEntry("SYSTEM:ERROR", $"{error}: {exception.Message}");
+                return false;
             }
             finally
             {

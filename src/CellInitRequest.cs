@@ -41,9 +41,10 @@ namespace Zalneza.TextmaxxPro.Api
         [XmlElement(ElementName="employees")]
         public string[] employees = null;
         /// <summary>
-        /// Not a data member, so callers cannot set it; IsNotValid fills it from the known employee
-        /// list.
+        /// Neither a data member nor an XML element, so callers cannot set it; IsNotValid fills it
+        /// from the known employee list.
         /// </summary>
+        [XmlIgnore]
         public string userId = null;
 
         [DataMember(Name = "tags")]
@@ -236,7 +237,12 @@ namespace Zalneza.TextmaxxPro.Api
             {
                 foreach (Variable v1 in this.variables)
                 {
-                    // Throws if a variable has a null name.
+                    if (string.IsNullOrEmpty(v1.name))
+                    {
+                        this.ApplyResponse(HttpStatusCode.BadRequest, "Variable name is missing or empty.");
+                        return true; //Bail.
+                    }
+
                     if (v1.name.Length > 37)
                     {
                         // The name is encoded before it goes into the error text because it comes
@@ -248,6 +254,12 @@ namespace Zalneza.TextmaxxPro.Api
                     if (v1.name.Equals(Utilities.AlphaNumericFilter(v1.name)) == false)
                     {
                         this.ApplyResponse(HttpStatusCode.BadRequest, string.Format("Variable name '{0}' contains one or more invalid characters. Expecting letters and numbers only and no spaces.", Microsoft.Security.Application.Encoder.JavaScriptEncode(v1.name)));
+                        return true; //Bail.
+                    }
+
+                    if (this.variables.FindAll(v2 => v1.name.Equals(v2.name)).Count > 1)
+                    {
+                        this.ApplyResponse(HttpStatusCode.BadRequest, string.Format("Variable name '{0}' is given more than once.", Microsoft.Security.Application.Encoder.JavaScriptEncode(v1.name)));
                         return true; //Bail.
                     }
                 }
@@ -491,8 +503,7 @@ namespace Zalneza.TextmaxxPro.Api
             Dictionary<string, string> vars = new Dictionary<string, string>();
             foreach (Variable v in variables)
             {
-                // Dictionary.Add throws on a repeated variable name, and validation does not
-                // reject repeats.
+                // Dictionary.Add throws on a repeated variable name; validation rejects repeats.
                 vars.Add(v.name, v.value);
             }
 

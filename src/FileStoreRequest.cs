@@ -116,10 +116,18 @@ namespace Zalneza.TextmaxxPro.Api
                 return;
             }
 
-            // Throws if the reply is not XML or has no element named "url"; the name is matched in
-            // any namespace.
+            // Throws if the reply is not XML. The element named "url" is matched in any namespace;
+            // a reply without one, such as a failure reply, is an error.
             XDocument result = XDocument.Parse(http_response);
-            response.url = result.Descendants().Where(a => a.Name.LocalName == "url").FirstOrDefault().Value;
+            XElement url = result.Descendants().Where(a => a.Name.LocalName == "url").FirstOrDefault();
+            if (url == null)
+            {
+                response.error = "Unable to store the image or document remotely.";
+                this.ApplyResponse(HttpStatusCode.InternalServerError, response.error);
+                this.PostEntry("SYSTEM:WARNING", string.Format("{0}: {1}", response.error, http_response));
+                return;
+            }
+            response.url = url.Value;
 
             return;
         }

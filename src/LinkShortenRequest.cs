@@ -144,6 +144,10 @@ namespace Zalneza.TextmaxxPro.Api {
                 return false;
             }
             ParseResponse(responseDoc, response);
+            if (string.IsNullOrEmpty(response.url)) {
+                ApplyResponse(HttpStatusCode.InternalServerError, "Unable to shorten URL (short link missing).");
+                return false;
+            }
             return true;
         }
 

@@ -69,7 +69,8 @@ namespace Zalneza.TextmaxxPro.Api {
         response.error = "Unable to mark push notification as delivered.";
         this.ApplyResponse(HttpStatusCode.InternalServerError, response.error);
         this.PostEntry("SYSTEM:ERROR", string.Format("{0}: {1}", response.error, exception.Message));
-      
+        return false;
+
       } finally {
         if (command != null) { command.Dispose(); command = null; }
       }
@@ -77,7 +78,6 @@ namespace Zalneza.TextmaxxPro.Api {
       // Serialized in lowercase, "true" or "false", to match the default in the response.
       response.marked = notificationMarked.ToString().ToLower();
 
-      // A database error also ends here, so a 409 follows the 500 and overwrites response.error.
       if (!notificationMarked) {
         response.error = "Push notification was already marked or does not exist.";
         this.ApplyResponse(HttpStatusCode.Conflict, response.error);

@@ -30,17 +30,15 @@ namespace Zalneza.TextmaxxPro.Api
         }
 
         /// <summary>
-        /// Returns false only when the connection is missing or closed. A query failure still
-        /// returns true, with error set and only the rows read so far in broadcasts.
+        /// Returns false when the connection is missing or closed, or when the query fails, with
+        /// error set.
         /// </summary>
         public bool Assemble(IDbConnection dataView, string count)
         {
             if (dataView == null || dataView.State != ConnectionState.Open)
             {
                 error = "Data resource not available.";
-                // This is invoked without a null check, unlike the other places, so it needs a
-                // subscriber.
-                OnHttpResponse(HttpStatusCode.InternalServerError, error);
+                ApplyResponse(HttpStatusCode.InternalServerError, error);
                 return false;
             }
 
@@ -84,6 +82,7 @@ namespace Zalneza.TextmaxxPro.Api
                 error = "Unable to acquire pending broadcasts.";
                 ApplyResponse(HttpStatusCode.InternalServerError, error);
                 PostEntry("SYSTEM:ERROR", string.Format("{0}: {1}", error, e.Message));
+                return false;
             }
             finally
             {

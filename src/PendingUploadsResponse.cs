@@ -72,6 +72,7 @@ namespace Zalneza.TextmaxxPro.Api
         error = "Unable to acquire pending uploads.";
         ApplyResponse(HttpStatusCode.InternalServerError, error);
         PostEntry("SYSTEM:ERROR", string.Format("{0}: {1}", error, e.Message));
+        return(false);
       }
       finally
       {

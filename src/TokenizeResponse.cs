@@ -87,9 +87,10 @@ namespace Zalneza.TextmaxxPro.Api
           uint.TryParse(string.Format("{0}", dr["user_id"]), out uid);
           token = string.Format("{0}", dr["token"]);
           bool.TryParse(dr["gatekey_was_reset"].ToString(), out passWasReset);
-          string locked = dr["gatekey"].ToString();  // NOT USED AS YET...
+          string locked = dr["gatekey"].ToString();
 
-          found = uid != 0;
+          // The stored gatekey is the password's hash salted with the user's client.
+          found = uid != 0 && locked.Equals(Utilities.GenerateHash(pass, clientId));
         }
       }
       catch(Exception e)
@@ -97,6 +98,7 @@ namespace Zalneza.TextmaxxPro.Api
         error = "Unable to acquire user token.";
         ApplyResponse(HttpStatusCode.InternalServerError, error);
         PostEntry("SYSTEM:ERROR", string.Format("{0}: {1}", error, e.Message));
+        return;
       }
       finally
       {
@@ -116,6 +118,8 @@ namespace Zalneza.TextmaxxPro.Api
 
       if(!found)
       {
+        // A wrong password leaves nothing of the account in the reply.
+        client = token = string.Empty;
         error = "Account not found.";
         ApplyResponse(HttpStatusCode.NotFound, error);
         PostEntry("USER:FAILED_LOGIN", string.Format("Failed tokenization attempt for user: {0}", user));

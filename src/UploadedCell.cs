@@ -120,7 +120,7 @@ namespace Zalneza.TextmaxxPro.Api
             if (String.IsNullOrEmpty(value))
                 return;
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(Dictionary<String, String>));
-            MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(value));
+            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(value));
             Dictionary<String, String> dictionary;
             try
             {

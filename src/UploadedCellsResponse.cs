@@ -33,19 +33,19 @@ namespace Zalneza.TextmaxxPro.Api
             if (dataView == null || dataView.State != ConnectionState.Open)
             {
                 error = "Data resource not available.";
-                OnHttpResponse(HttpStatusCode.InternalServerError, error);
+                ApplyResponse(HttpStatusCode.InternalServerError, error);
                 return false;
             }
             if (String.IsNullOrEmpty(queueId))
             {
                 error = "Upload (queue) identity could not be determined while assembling the meta data.";
-                OnHttpResponse(HttpStatusCode.BadRequest, error);
+                ApplyResponse(HttpStatusCode.BadRequest, error);
                 return false;
             }
             if (clientId <= 0)
             {
                 error = "Client identity could not be determined.";
-                OnHttpResponse(HttpStatusCode.BadRequest, error);
+                ApplyResponse(HttpStatusCode.BadRequest, error);
                 return false;
             }
 
@@ -73,6 +73,7 @@ namespace Zalneza.TextmaxxPro.Api
                 error = "Unable to acquire uploaded cells.";
                 ApplyResponse(HttpStatusCode.InternalServerError, error);
                 PostEntry("SYSTEM:ERROR", String.Format("{0}: {1}", error, e.Message));
+                return false;
             }
             finally
             {

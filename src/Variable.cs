@@ -16,6 +16,10 @@ namespace Zalneza.TextmaxxPro.Api
         [DataMember(Name = "value")]
         public string value;
 
+        public Variable()
+        {
+        }
+
         public Variable(String name, String value)
         {
             this.name = name;

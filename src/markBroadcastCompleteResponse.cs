@@ -85,13 +85,12 @@ namespace Zalneza.TextmaxxPro.Api {
         this.error = "Unable to mark broadcast as processing.";
         this.ApplyResponse(HttpStatusCode.InternalServerError, this.error);
         this.PostEntry("SYSTEM:ERROR", string.Format("{0}: {1}", this.error, exception.Message));
-      
+        return false;
+
       } finally {
         if (command != null) { command.Dispose(); command = null; }
       }
 
-      // A database error also leaves marked false, so after a 500 this still sends a 409 and
-      // returns false. The two responses both reach OnHttpResponse.
       if (!this.marked) {
         this.error = "Broadcast was already marked as completed.";
         this.ApplyResponse(HttpStatusCode.Conflict, this.error);
@@ -127,10 +126,11 @@ namespace Zalneza.TextmaxxPro.Api {
       if (this.aMessageQueue == null) {
         this.aMessageQueue = new MessageQueueAdapter(this.dataView);
       }
-      // The transformer is created outside the try, so a constructor failure escapes Notify
-      // uncaught.
-      BroadcastNotifcationTransformer xslt = new BroadcastNotifcationTransformer(string.Format("{0}transform.broadcast.statistics.xsl", this.templatePath));
+      // The transformer is created inside the try, so a template that fails to load is only
+      // logged, like a failure to queue.
+      BroadcastNotifcationTransformer xslt = null;
       try {
+        xslt = new BroadcastNotifcationTransformer(string.Format("{0}transform.broadcast.statistics.xsl", this.templatePath));
         this.aMessageQueue.Initialize("MarkBroadcastCompleteResponse::Notify", "Textmaxx - Broadcast processed", xslt.Transform(this.ToXML()));
         this.aMessageQueue.AddRecipient(this.notify);
 
@@ -143,7 +143,7 @@ namespace Zalneza.TextmaxxPro.Api {
       
       } finally {
         // The queue is disposed and cleared so that a later Notify builds a fresh adapter.
-        xslt.Dispose();
+        if (xslt != null) { xslt.Dispose(); }
         this.aMessageQueue.Dispose();
         this.aMessageQueue = null;
       }

@@ -79,12 +79,12 @@ namespace Zalneza.TextmaxxPro.Api {
         this.error = "Unable to mark upload as processing.";
         this.ApplyResponse(HttpStatusCode.InternalServerError, this.error);
         this.PostEntry("SYSTEM:ERROR", string.Format("{0}: {1}", this.error, exception.Message));
+        return false;
 
       } finally {
         if (command != null) { command.Dispose(); command = null; }
       }
 
-      // Database failures also fall through to this 409 after the 500.
       if (!this.marked) {
         this.error = "Upload was already marked as completed.";
         this.ApplyResponse(HttpStatusCode.Conflict, this.error);
@@ -116,8 +116,9 @@ namespace Zalneza.TextmaxxPro.Api {
         this.aMessageQueue = new MessageQueueAdapter(this.dataView);
       }
       // The path is joined without a separator, so the configured folder needs a trailing one.
-      UploadNotifcationTransformer xslt = new UploadNotifcationTransformer(string.Format("{0}transform.upload.statistics.xsl", this.templatePath));
+      UploadNotifcationTransformer xslt = null;
       try {
+        xslt = new UploadNotifcationTransformer(string.Format("{0}transform.upload.statistics.xsl", this.templatePath));
         this.aMessageQueue.Initialize("MarkUploadCompleteResponse::Notify", "Textmaxx - Upload processed", xslt.Transform(this.ToXML()));
         this.aMessageQueue.AddRecipient(this.notify);
 
@@ -129,7 +130,7 @@ namespace Zalneza.TextmaxxPro.Api {
         this.PostEntry("SYSTEM:WARNING", string.Format("{1}: {0}", exception.Message, this.error));
       
       } finally {
-        xslt.Dispose();
+        if (xslt != null) { xslt.Dispose(); }
         this.aMessageQueue.Dispose();
         this.aMessageQueue = null;
       }

@@ -103,7 +103,7 @@ namespace MessageApi.Tests
         {
             Merchant m = Service.NewMerchant();
             string queueId = NewUpload(m);
-            Service.Scalar("INSERT INTO cell_queue (queue_id, cell, label, language, tags, variables) VALUES (@q, '15557654321', 'Pat', 'es', 'vip,new', '[{\"Key\":\"amountdue\",\"Value\":\"9.99\"}]')",
+            Service.Scalar("INSERT INTO cell_queue (queue_id, cell, label, language, tags, variables) VALUES (@q, '15557654321', 'Pat', 'es', 'vip,new', '[{\"Key\":\"amountdue\",\"Value\":\"9.99\"},{\"Key\":\"firstname\",\"Value\":\"José\"}]')",
                 "@q", queueId);
 
             Reply pending = Service.Call("GET", "uploads/pending/500", null);
@@ -117,6 +117,7 @@ namespace MessageApi.Tests
             Assert.Contains("Pat", cells.Body);
             Assert.Contains("new", cells.Body);
             Assert.Contains("9.99", cells.Body);
+            Assert.Contains("José", cells.Body);
         }
 
         [Fact]

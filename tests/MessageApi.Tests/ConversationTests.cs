@@ -218,6 +218,21 @@ namespace MessageApi.Tests
                 "SELECT CONCAT_WS('|', c.label, t.tag) FROM client_cell c JOIN client_cell_tag_link k ON k.client_cell_id = c.client_cell_id JOIN client_cell_tag t ON t.tag_id = k.tag_id WHERE c.client_id = @m AND c.cell = @c",
                 "@m", m.ClientId, "@c", "1" + cell));
             Assert.Equal("Pat", Service.Scalar("SELECT example FROM client_variable WHERE client_id = @m AND name = 'firstname'", "@m", m.ClientId));
+
+            // The XML form: a userId element is not the caller's to set.
+            string xmlCell = "555" + Service.Unique("").PadLeft(7, '0').Substring(0, 7);
+            Reply xml = Service.Call("POST", "cell/" + xmlCell, m.UserAuth,
+                "<cellInitRequest xmlns=\"https://api.textsms.example/sms/\"><label>Pat Xml</label><userId>999</userId></cellInitRequest>", contentType: "text/xml");
+            Assert.Equal(200, xml.Status);
+            Assert.Equal("-|-", Service.Scalar("SELECT CONCAT_WS('|', IFNULL(dispatched_by, '-'), IFNULL(user_id, '-')) FROM client_cell WHERE client_id = @m AND cell = @c AND label = 'Pat Xml'", "@m", m.ClientId, "@c", "1" + xmlCell));
+
+            // A variable without a name, or a name given twice, is refused.
+            Reply nameless = Service.Call("POST", "cell/" + xmlCell, m.UserAuth, "{\"label\":\"Pat\",\"variables\":[{\"value\":\"1\"}]}");
+            Assert.Equal(400, nameless.Status);
+            Assert.Contains("Variable name is missing or empty.", nameless.Body);
+            Reply twice = Service.Call("POST", "cell/" + xmlCell, m.UserAuth, "{\"label\":\"Pat\",\"variables\":[{\"name\":\"a\",\"value\":\"1\"},{\"name\":\"a\",\"value\":\"2\"}]}");
+            Assert.Equal(400, twice.Status);
+            Assert.Contains("is given more than once.", twice.Body);
         }
 
         [Fact]

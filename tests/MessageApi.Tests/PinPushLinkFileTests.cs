@@ -147,6 +147,7 @@ namespace MessageApi.Tests
             Reply noData = Service.Call("POST", "file/store", m.Auth, "{\"file_name\":\"empty.txt\"}");
             Assert.Equal(500, noData.Status);
             Assert.Null(Value(noData.Body, "url"));
+            Assert.Equal("Unable to store the image or document remotely.", Value(noData.Body, "error"));
         }
     }
 }

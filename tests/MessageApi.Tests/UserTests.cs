@@ -14,8 +14,8 @@ namespace MessageApi.Tests
         private static uint NewUser(uint clientId, string login, string token, string first = "Ann", string last = "Alpha", bool administrative = false)
         {
             return Convert.ToUInt32(Service.Scalar(
-                "INSERT INTO client_user (client_id, token, first_name, last_name, login, email_address, administrative) VALUES (@c, @t, @f, @l, @g, 'ann@example.com', @a); SELECT LAST_INSERT_ID();",
-                "@c", clientId, "@t", token, "@f", first, "@l", last, "@g", login, "@a", administrative));
+                "INSERT INTO client_user (client_id, token, first_name, last_name, login, email_address, administrative, gatekey) VALUES (@c, @t, @f, @l, @g, 'ann@example.com', @a, @k); SELECT LAST_INSERT_ID();",
+                "@c", clientId, "@t", token, "@f", first, "@l", last, "@g", login, "@a", administrative, "@k", Utilities.GenerateHash("pw", clientId)));
         }
 
         private static Dictionary<string, string> Device(string token, string login)
@@ -109,7 +109,12 @@ namespace MessageApi.Tests
             uint id = NewUser(m.ClientId, login, token);
             string device = Service.Unique("device");
 
-            Reply signed = Service.Call("GET", "tokenize/" + login + "/secret", null, accept: "application/json", headers: Device(device, login));
+            Reply wrong = Service.Call("GET", "tokenize/" + login + "/secret", null, accept: "application/json", headers: Device(device, login));
+            Assert.Equal(404, wrong.Status);
+            Assert.DoesNotContain(token, wrong.Body);
+            Assert.Equal(0L, Convert.ToInt64(Service.Scalar("SELECT COUNT(*) FROM user_device WHERE user_id = @u", "@u", id)));
+
+            Reply signed = Service.Call("GET", "tokenize/" + login + "/pw", null, accept: "application/json", headers: Device(device, login));
             Assert.Equal(200, signed.Status);
             Assert.Contains("\"id\":\"" + id + "\"", signed.Body);
             Assert.Contains("\"token\":\"" + token + "\"", signed.Body);
