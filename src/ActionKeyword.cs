@@ -513,7 +513,14 @@ namespace Zalneza.TextmaxxPro.Api
                 recipient.OnDispatch += OnDispatch;
                 // The original stored keyword text appears in the alert, not the upper-cased
                 // inbound text.
-                recipient.Notify(dataView,matchedKeyword.keyword, cell, did);
+                try
+                {
+                    recipient.Notify(dataView,matchedKeyword.keyword, cell, did);
+                }
+                catch (Exception exception)
+                {
+                    Journal("SYSTEM:WARNING", $"Problem notifying keyword recipient: {exception.Message}");
+                }
             }
         }
 
@@ -716,8 +723,7 @@ namespace Zalneza.TextmaxxPro.Api
             /// <param name="message"></param>
             private void DispatchEmail(IDbConnection dataView, string subject, string message)
             {
-                // Message-queue failures are not caught here, so they propagate into
-                // DispatchNotifications outside its try.
+                // Message-queue failures are not caught here; DispatchNotifications journals them.
                 if (string.IsNullOrEmpty(email))
                     return;
                 if (string.IsNullOrEmpty(message))
@@ -726,13 +732,19 @@ namespace Zalneza.TextmaxxPro.Api
                 // Append to the message queue
                 // First, create the message queue...
                 IQueueMessages queue = MessageQueueFactory.DefaultInstance().AcquireMessageQueue(null, dataView);
-                // Next, add the message to the queue
-                queue.Initialize(subject, message);
-                queue.AddRecipient(email);
-                // Next enqueue...
-                queue.Enqueue();
-                // Finally - clean-up
-                queue.Dispose();
+                try
+                {
+                    // Next, add the message to the queue
+                    queue.Initialize(subject, message);
+                    queue.AddRecipient(email);
+                    // Next enqueue...
+                    queue.Enqueue();
+                }
+                finally
+                {
+                    // Finally - clean-up
+                    queue.Dispose();
+                }
             }
         }
 

@@ -307,8 +307,26 @@ namespace Zalneza.TextmaxxPro.Api {
             }
             foreach (Match match in matches) {
                 if (metaData[match.Value] != null) {
-                    content = content.Replace(match.Value, metaData[match.Value]);
+                    content = content.Replace(match.Value, EncodeForContentType(metaData[match.Value]));
                 }
+            }
+        }
+
+        /// <summary>
+        /// A value in the form the content type reads: escaped for markup and XML, as JSON string
+        /// text, or URL encoded for a form; plain text takes it as it is.
+        /// </summary>
+        private string EncodeForContentType(string value) {
+            switch (contentType.ToLower()) {
+                case "text/html":
+                case "text/xml":
+                    return System.Net.WebUtility.HtmlEncode(value);
+                case "application/json":
+                    return System.Web.HttpUtility.JavaScriptStringEncode(value);
+                case "application/x-www-form-urlencoded":
+                    return System.Net.WebUtility.UrlEncode(value);
+                default:
+                    return value;
             }
         }
 
@@ -339,7 +357,8 @@ namespace Zalneza.TextmaxxPro.Api {
             }
             foreach (Match match in matches) {
                 if (metaData[match.Value] != null) {
-                    recipient = recipient.Replace(match.Value, metaData[match.Value]);
+                    // A web service recipient is a URL, so the value goes in URL encoded.
+                    recipient = recipient.Replace(match.Value, type == DIdNotificationTypes.DNT_WEB_SERVICE ? Uri.EscapeDataString(metaData[match.Value]) : metaData[match.Value]);
                 }
             }
         }
@@ -432,8 +451,8 @@ namespace Zalneza.TextmaxxPro.Api {
             while ((line = reader.ReadLine()) != null) {
                 endOfHeaders = endOfHeaders || !matcher.IsMatch(line);
                 
-                // Empty lines are skipped.
-                if (string.IsNullOrEmpty(line)) {
+                // Empty lines are skipped until the content begins; within it they are kept.
+                if (string.IsNullOrEmpty(line) && adjustedContent.Length == 0) {
                     continue;
                 }
                 
@@ -442,8 +461,8 @@ namespace Zalneza.TextmaxxPro.Api {
                     adjustedContent.AppendLine(line);
                     continue;
                 }
-                // As we are in the header area, we should disect each line...
-                string[] buffer = line.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                // As we are in the header area, we should disect each line at its first colon...
+                string[] buffer = line.Split(":".ToCharArray(), 2, StringSplitOptions.RemoveEmptyEntries);
                 // Incorrect header processing, so ignore!
                 if(buffer == null || buffer.Length != 2) {
                     continue;

@@ -69,7 +69,8 @@ namespace Zalneza.TextmaxxPro.Api {
             mailQueue.AddRecipient(clientRecipients);
             try {
                 mailQueue.Enqueue();
-            } catch (Exception) {
+            } catch (Exception e) {
+                Journal("SYSTEM:ERROR", string.Format("Unable to queue the sales lead mail: {0}", e.Message));
                 return false;
             }
             return true;

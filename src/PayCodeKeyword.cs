@@ -136,6 +136,7 @@ namespace Zalneza.TextmaxxPro.Api
             // If no data resource
             if (dataView == null || clientId <= 0)
             {
+                error = "Shux, we had an internal issue while trying to locate your payment code. :'(";
                 return false;
             }
 
@@ -188,11 +189,10 @@ namespace Zalneza.TextmaxxPro.Api
                     cell,
                     e.Message));
 
-                // Update and halt
+                // Update and halt; the unknown-code checks below are not reached.
                 error = "Shux, we had an internal issue while trying to locate your payment code. :'(";
-                // After a database failure paymentId is still zero, so the unknown-code message
-                // below replaces this internal-error text.
                 found = false;
+                return false;
             }
             finally
             {

@@ -173,12 +173,12 @@ namespace MessageApi.Tests
                     using (StreamWriter writer = new StreamWriter(call.Response.OutputStream)) { writer.Write("ok"); }
                     return seen;
                 });
-                Assert.Equal(200, Receive(m, cell, "hello there").Status);
+                Assert.Equal(200, Receive(m, cell, "say \\\"hello\\\"").Status);
                 Assert.Same(heard, await Task.WhenAny(heard, Task.Delay(10000)));
-                Assert.Equal(new[] { "POST", "/hook/" + cell, "abc123", "application/json", "{\"from\":\"" + cell + "\",\"text\":\"hello there\"}" }, await heard);
+                Assert.Equal(new[] { "POST", "/hook/" + cell, "abc123", "application/json", "{\"from\":\"" + cell + "\",\"text\":\"say \\\"hello\\\"\"}" }, await heard);
             }
             Assert.Equal("alerts@example.com", Service.Scalar("SELECT recipients FROM mail_queue WHERE subject = @s AND body = @b",
-                "@s", "Text from " + cell, "@b", string.Format("({0}) {1}-{2} wrote: hello there", cell.Substring(0, 3), cell.Substring(3, 3), cell.Substring(6))));
+                "@s", "Text from " + cell, "@b", string.Format("({0}) {1}-{2} wrote: say \"hello\"", cell.Substring(0, 3), cell.Substring(3, 3), cell.Substring(6))));
         }
 
         [Fact]
