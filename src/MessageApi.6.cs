@@ -37,6 +37,7 @@ namespace Zalneza.TextmaxxPro.Api
             if (users == null)
             {
                 response.error = statusError;
+                Dispose();
                 return AssembleResponse(typeof(UsersResponse), response);
             }
 

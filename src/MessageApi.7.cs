@@ -572,6 +572,8 @@ namespace Zalneza.TextmaxxPro.Api
 				return AssembleResponse(typeof(OTPNVerifyResponse), response);
 			}
 
+			Dispose();
+
 			return AssembleResponse(typeof(OTPNVerifyResponse), response);
 		}
 

@@ -246,6 +246,12 @@ namespace Zalneza.TextmaxxPro.Api
                     // validate variable name and length, value is assumed to be a valid UTF-8 textual value
                     foreach (Variable v in this.variables)
                     {
+                        if (string.IsNullOrEmpty(v.name))
+                        {
+                            this.lastError = "Variable name is missing or empty.";
+                            return true;
+                        }
+
                         // Names are checked for length before characters, so an over-long name
                         // reports length even if it also has bad characters.
                         if (v.name.Length > CELL_VARIABLE_NAME_MAX_LENGTH)
@@ -266,6 +272,14 @@ namespace Zalneza.TextmaxxPro.Api
                                               "Expecting letters and numbers only and no spaces.",
                                     Microsoft.Security.Application.Encoder.JavaScriptEncode(v.name),
                                     CELL_VARIABLE_NAME_MAX_LENGTH);
+                            return true;
+                        }
+
+                        if (this.variables.FindAll(other => v.name.Equals(other.name)).Count > 1)
+                        {
+                            this.lastError =
+                                String.Format("Variable name '{0}' is given more than once.",
+                                    Microsoft.Security.Application.Encoder.JavaScriptEncode(v.name));
                             return true;
                         }
                     }
@@ -336,9 +350,7 @@ namespace Zalneza.TextmaxxPro.Api
                 Dictionary<string, string> jsonDict = new Dictionary<string, string>();
                 foreach (Variable v in this.variables)
                 {
-                    // Dictionary.Add throws on a repeated variable name. This happens outside the
-                    // try below, so duplicate names surface as an ArgumentException rather than as
-                    // lastError.
+                    // Dictionary.Add throws on a repeated variable name; IsNotValid rejects repeats.
                     jsonDict.Add(v.name, v.value);
                 }
 

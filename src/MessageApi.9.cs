@@ -191,9 +191,8 @@ namespace Zalneza.TextmaxxPro.Api
 
                 // variables REMARK: A Json format: {"name":"value"}, meaning has at least two characters.
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>));
-                // The JSON is read as ASCII bytes, so any non-ASCII character in the stored
-                // variables becomes '?' before it is parsed.
-                MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(metaVariables));
+                // The JSON is read as UTF-8 bytes, the encoding it was written in.
+                MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(metaVariables));
                 Dictionary<string, string> vars = null;
 
                 try
@@ -394,7 +393,7 @@ namespace Zalneza.TextmaxxPro.Api
 
                 // REMARK: A Json format: {"name":"value"}, meaning has at least two characters.
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>));
-                MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(metaVariables));
+                MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(metaVariables));
                 Dictionary<string, string> vars = null;
 
                 try
@@ -593,6 +592,11 @@ namespace Zalneza.TextmaxxPro.Api
                 {
                     foreach (Variable v in variables)
                     {
+                        if (string.IsNullOrEmpty(v.name))
+                        {
+                            lastError = "Variable name is missing or empty.";
+                            return true;
+                        }
                         if (v.name.Length > CELL_VARIABLE_NAME_MAX_LENGTH)
                         {
                             // The name is JavaScript-encoded before it is placed in the error
@@ -603,6 +607,11 @@ namespace Zalneza.TextmaxxPro.Api
                         if (!v.name.Equals(Utilities.AlphaNumericFilter(v.name)))
                         {
                             lastError = string.Format("Variable name '{0}' contains one or more invalid characters. Expecting letters and numbers only and no spaces.", Microsoft.Security.Application.Encoder.JavaScriptEncode(v.name), CELL_VARIABLE_NAME_MAX_LENGTH);
+                            return true;
+                        }
+                        if (variables.FindAll(other => v.name.Equals(other.name)).Count > 1)
+                        {
+                            lastError = string.Format("Variable name '{0}' is given more than once.", Microsoft.Security.Application.Encoder.JavaScriptEncode(v.name));
                             return true;
                         }
                     }
@@ -702,8 +711,8 @@ namespace Zalneza.TextmaxxPro.Api
                 if (variables == null || variables.Count <= 0) { return null; }
 
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
-                // Add throws ArgumentException on a duplicate variable name. This happens outside
-                // the try below, so it reaches the caller.
+                // Add throws ArgumentException on a duplicate variable name; IsNotValid rejects
+                // repeats.
                 foreach (Variable v in variables) { dictionary.Add(v.name, v.value); }
                 if (dictionary == null || dictionary.Count <= 0) { return null; }
 

@@ -189,13 +189,16 @@ namespace MessageApi.Tests
             string cell = NewCell(m, "Old Label");
 
             Reply r = Service.Call("PUT", "cell/" + cell, m.UserAuth,
-                "{\"label\":\"New Label\",\"account_number\":\"A-17\",\"awaiting\":\"false\",\"tags\":[\"vip\"],\"variables\":[{\"name\":\"amountdue\",\"value\":\"9.99\"}]}");
+                "{\"label\":\"New Label\",\"account_number\":\"A-17\",\"awaiting\":\"false\",\"tags\":[\"vip\"],\"variables\":[{\"name\":\"amountdue\",\"value\":\"9.99\"},{\"name\":\"firstname\",\"value\":\"José\"}]}");
             Assert.Equal(200, r.Status);
             Assert.Equal("New Label|A-17|1|vip", Service.Scalar(
                 "SELECT CONCAT_WS('|', c.label, c.account_number, c.cleared, t.tag) FROM client_cell c JOIN client_cell_tag_link k ON k.client_cell_id = c.client_cell_id JOIN client_cell_tag t ON t.tag_id = k.tag_id WHERE c.client_id = @m",
                 "@m", m.ClientId));
             Assert.Contains("amountdue", (string)Service.Scalar("SELECT variables FROM client_cell WHERE client_id = @m", "@m", m.ClientId));
             Assert.Equal("9.99", Service.Scalar("SELECT example FROM client_variable WHERE client_id = @m AND name = 'amountdue'", "@m", m.ClientId));
+            // A later change keeps the stored variables as they were written.
+            Assert.Equal(200, Service.Call("PUT", "cell/" + cell, m.UserAuth, "{\"label\":\"Newer Label\"}").Status);
+            Assert.Contains("José", (string)Service.Scalar("SELECT variables FROM client_cell WHERE client_id = @m", "@m", m.ClientId));
 
             // A new cell number whose confirmation can't be sent (no DID) answers with the reason.
             Merchant bare = Service.NewMerchant();

@@ -131,6 +131,10 @@ namespace MessageApi.Tests
             Expect(403, Service.Call("POST", "send/" + cell, m.UserAuth, "{\"message\":\"Hello\",\"did\":\"5559999999\"}"));
             // An empty message.
             Expect(400, Service.Call("POST", "send/" + cell, m.UserAuth, "{\"message\":\"\"}"));
+            // A variable name given twice.
+            Reply twice = Service.Call("POST", "verify/" + Service.NewCell(), m.UserAuth, "{\"label\":\"Pat\",\"account\":\"true\",\"variables\":[{\"name\":\"a\",\"value\":\"1\"},{\"name\":\"a\",\"value\":\"2\"}]}");
+            Expect(400, twice);
+            Assert.Contains("is given more than once.", twice.Body);
             // Outside the sending hours (8AM to 9PM local).
             Merchant night = MerchantAt(2);
             string nightCell = Service.NewCell();
