@@ -36,6 +36,7 @@ namespace Zalneza.TextmaxxPro.Api
         private bool payCodeExists;
         private double timeZoneOffset;
         private string error;
+        private const string LOOKUP_FAILED = "Shux, we had an internal issue while trying to locate your payment code. :'(";
 
         /// <summary>
         /// The cell number may be rewritten during lookup, so later dispatch and record calls use
@@ -136,7 +137,7 @@ namespace Zalneza.TextmaxxPro.Api
             // If no data resource
             if (dataView == null || clientId <= 0)
             {
-                error = "Shux, we had an internal issue while trying to locate your payment code. :'(";
+                error = LOOKUP_FAILED;
                 return false;
             }
 
@@ -190,7 +191,7 @@ namespace Zalneza.TextmaxxPro.Api
                     e.Message));
 
                 // Update and halt; the unknown-code checks below are not reached.
-                error = "Shux, we had an internal issue while trying to locate your payment code. :'(";
+                error = LOOKUP_FAILED;
                 found = false;
                 return false;
             }

@@ -223,7 +223,7 @@ namespace MessageApi.Tests
             Assert.Equal("Pat", Service.Scalar("SELECT example FROM client_variable WHERE client_id = @m AND name = 'firstname'", "@m", m.ClientId));
 
             // The XML form: a userId element is not the caller's to set.
-            string xmlCell = "555" + Service.Unique("").PadLeft(7, '0').Substring(0, 7);
+            string xmlCell = Service.NewCell();
             Reply xml = Service.Call("POST", "cell/" + xmlCell, m.UserAuth,
                 "<cellInitRequest xmlns=\"https://api.textsms.example/sms/\"><label>Pat Xml</label><userId>999</userId></cellInitRequest>", contentType: "text/xml");
             Assert.Equal(200, xml.Status);
